@@ -1,0 +1,13 @@
+using Proxy.Mono.Utility.EvvorioLog;
+
+namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
+{
+    // ITerminalFrontend.cs
+    internal interface ITerminalFrontend
+    {
+        Task Start(TerminalConfiguration config);
+        void Stop();
+
+        Stream ClientStream { get; }
+    }
+}

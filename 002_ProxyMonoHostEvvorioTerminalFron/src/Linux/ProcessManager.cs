@@ -1,0 +1,39 @@
+using Proxy.Mono.Utility.EvvorioLog;
+
+namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
+{
+    internal class ProcessManager
+    {
+        private List<Process> Processes;
+
+        public void Initialize()
+        {
+            Processes = [];
+        }
+
+        public void AddProcess(Process process)
+        {
+            if (process.DotNetProcess.HasExited)
+            {
+                return;
+            }
+
+            Processes.Add(process);
+        }
+        public void Shutdown()
+        {
+            foreach (var process in Processes)
+            {
+                process.Dispose();
+            }
+
+            Processes = null;
+        }
+
+        public void Restart()
+        {
+            Shutdown();
+            Initialize();
+        }
+    }
+}
