@@ -3,8 +3,6 @@ using Proxy.Mono.Common.EvvorioClipboard;
 using Proxy.Mono.Common.EvvorioDataObject;
 using Proxy.Mono.Host.PhProtocol;
 using Proxy.Mono.Host.PhSettings;
-using Proxy.Mono.Host.PhSystem;
-using Proxy.Mono.Transport.MsgClient;
 using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Transport.EvvorioNetClient;
 using Proxy.Mono.Utility.EvvorioCom;

@@ -3,10 +3,8 @@ using Google.Protobuf.WellKnownTypes;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using Proxy.Mono.Common.Host;
-using Proxy.Mono.Common.Settings;
-using Proxy.Debug;
 using Proxy.Mono.Utility.EvvorioLog;
-using Proxy.Mono.Host;
+using Proxy.Mono.Host; using PhSettings = Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Utility;
 using Proxy.Mono.Transport.EvvorioNetClient;
@@ -72,7 +70,7 @@ namespace Phd {
         }
         // State and Sharing are cast straight to the gRPC enums, so the two enum sets must keep
         // the same numeric values.
-        await new PhaService.PhaServiceClient(Agent.Channel).StatusUpdateAsync(new StatusUpdateMessage() { State = (gRPCHostState)State, Sharing = (gRPCSharingState)Sharing, Reporting = Reporting, Waiting = Waiting }, deadline: DateTime.UtcNow.AddSeconds(10));
+        await new PhaService.PhaServiceClient(Agent.Channel).StatusUpdateAsync(new StatusUpdateMessage() { State = (gRPCHostState)State, Sharing = (gRPCSharingState)Sharing, Reporting = (gRPCStatusReportingState)Reporting, Waiting = Waiting }, deadline: DateTime.UtcNow.AddSeconds(10));
       } catch (Exception ex) {
         Log.WriteError("HostUI.NewAgentStatusUpdate caught exception {0}", ex.Message);
       }
@@ -102,7 +100,7 @@ namespace Phd {
             sharing = HostSharingState.NotSharing;
           }
           Log.WriteInfo("HostUI.StatusUpdate calling out to Agent for {0} at {1}", agent.User, agent.Socket);
-          client.StatusUpdate(new StatusUpdateMessage() { State = (gRPCHostState)State, Sharing = (gRPCSharingState)sharing, Reporting = Reporting, Waiting = Waiting }, deadline: DateTime.UtcNow.AddSeconds(10));
+          client.StatusUpdate(new StatusUpdateMessage() { State = (gRPCHostState)State, Sharing = (gRPCSharingState)sharing, Reporting = (gRPCStatusReportingState)Reporting, Waiting = Waiting }, deadline: DateTime.UtcNow.AddSeconds(10));
         } catch (Exception ex) {
           agent.Failures++;
           Log.WriteError("HostUI.StatusUpdate caught exception calling to agent for {0} at {1}, failures now at {2}", agent.User, agent.Socket, agent.Failures);

@@ -6,7 +6,6 @@ using Grpc.Net.Client;
 using Proxy.Mono.Common.EvvorioClipboard;
 using Proxy.Mono.Common.EvvorioDataObject;
 using Proxy.Mono.Utility.EvvorioLog;
-using Proxy.Net.Clipboard;
 using System;
 using System.IO;
 using System.Net.Sockets;

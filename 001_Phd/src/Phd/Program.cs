@@ -16,10 +16,7 @@ using System.Net;
 using System.Linq;
 using System.Json;
 using HostUtilities;
-using Proxy.Mono.Common.NetClient;
-using Proxy.Net;
 using ProxyPortLog;
-using Proxy.Debug;
 using LinuxUtils;
 using Proxy.Mono.Utility.EvvorioCom;
 using Proxy.Mono.Utility.EvvorioLog;
@@ -85,6 +82,7 @@ namespace Phd
                 builder.Services.AddSingleton(new PhClsServiceImpl(serviceHost.phcls));
 
                 var app = builder.Build();
+                _mshost = app;
 
                 // before StartAsync, call MapGrpcService
                 app.MapGrpcService<PhdServiceImpl>();
@@ -151,7 +149,7 @@ namespace Phd
         }
 
         public static IHostBuilder CreateHostBuilder(string[] args) =>
-                    Host.CreateDefaultBuilder(args)
+                    Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder(args)
                         .ConfigureServices((hostContext, services) =>
                         {
                             services.AddHostedService<ServiceHost>();
@@ -164,7 +162,7 @@ namespace Phd
             Console.WriteLine(String.Format("---------- {0} ----------------------------------------", DateTime.Now.ToString()));
             // default log level is NoLogging so no log output until Log.LogLevel is set
 
-            LogManager.LogLevel = LogLevel.NoLogging;
+            LogManager.LogLevel = Proxy.Mono.Utility.EvvorioLog.LogLevel.NoLogging;
             LogManager.DebugFlags = 0L;
 
             // check for emergencies
@@ -189,7 +187,7 @@ namespace Phd
                 }
                 else
                 {
-                    LogManager.LogLevel = LogLevel.Debug;
+                    LogManager.LogLevel = Proxy.Mono.Utility.EvvorioLog.LogLevel.Debug;
                     LogManager.DebugFlags = 0xFFFFFFFFFFFFFFFFL;
                 }
 
@@ -231,7 +229,7 @@ namespace Phd
         /// </summary>
         /// <param name="level">The new log level to apply to the LinuxFileLogger</param>
         /// <returns>true if the new level was applied, false otherwise</returns>
-        public static bool ApplyFileLogLevel(LogLevel level)
+        public static bool ApplyFileLogLevel(Proxy.Mono.Utility.EvvorioLog.LogLevel level)
         {
             try
             {

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using Google.Protobuf;
-using Proxy.Log;
-using static Proxy.Mono.Linux.Clipboard.LinuxClipboard;
 using Proxy.Mono.Common.EvvorioClipboard;
 
 namespace Phd

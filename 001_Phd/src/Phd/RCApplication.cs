@@ -9,8 +9,8 @@ using System.IO;
 using Proxy.Mono.Transport.EvvorioNetClient;
 using Proxy.Mono.Transport.EvvorioNetClient.Asf;
 using Proxy.Mono.Common.Host;
-using Proxy.Mono.Utility;
-using Proxy.Mono.Host.PhSettings;
+using Proxy.Mono.Utility; using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig; using EvvorioPlatformInfo = Proxy.Mono.Utility.EvvorioPlatformInfo;
+using Proxy.Mono.Host.PhSettings; using Proxy.Mono.Utility.EvvorioLog;
 
 namespace Phd
 {
@@ -1200,14 +1200,14 @@ namespace Phd
             }
         }
 
-        private EvvorioLog.InstanceLogger Log
+        private InstanceLogger Log
         {
             get
             {
                 // Created on first use so every log line carries this instance.
                 if (instanceLogger == null)
                 {
-                    instanceLogger = new EvvorioLog.InstanceLogger(Proxy.Debug.Log, this);
+                    instanceLogger = new InstanceLogger(Proxy.Debug.Log, this);
                 }
 
                 return instanceLogger;
@@ -1317,7 +1317,7 @@ namespace Phd
 
         RCScreenData rcCapture = null;
 
-        EvvorioLog.InstanceLogger instanceLogger;
+        InstanceLogger instanceLogger;
     }
 
 }

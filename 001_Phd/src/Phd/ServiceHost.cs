@@ -8,11 +8,8 @@ using System.Threading.Tasks;
 using System.Text;
 using System.Json;
 
-using Proxy.Mono.Utility;
-using Proxy.Configuration;
+using Proxy.Mono.Utility; using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig; using EvvorioPlatformInfo = Proxy.Mono.Utility.EvvorioPlatformInfo;
 using Proxy.Mono.Common.Host;
-using Proxy.Mono.Host.ProtoTypes;
-using Proxy.ProtoTypes;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Transport.EvvorioNetClient;
@@ -411,12 +408,12 @@ namespace Phd
             {
                 loggerimp = logger;
             }
-            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+            public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
             {
                 loggerimp.Log<TState>(logLevel, eventId, state, exception, formatter);
             }
 
-            public Boolean IsEnabled(LogLevel logLevel)
+            public Boolean IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel)
             {
                 return loggerimp.IsEnabled(logLevel);
             }

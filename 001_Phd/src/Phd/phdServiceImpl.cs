@@ -11,23 +11,12 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using System.Json;
 using HostUtilities;
 using Phd;
-using Proxy.Net;
 using Proxy.Mono.Common;
 using Microsoft.Extensions.Logging;
-using Proxy.Debug;
-using Proxy.Mono.Linux.LinuxUtils;
 using Proxy.Mono.Utility.EvvorioCom;
-using Proxy.Mono.Common.NetClient;
 using Proxy.Mono.Utility.EvvorioLog;
 using Proxy.Mono.Linux.DebugLogSettings;
-using Proxy.Mono.Common.Settings;
-using Proxy.Mono.Linux.LinuxHost;
-using Proxy.Mono.Common.UserSettings;
 using Proxy.Mono.Common.EvvorioClipboard;
-using Proxy.Mono.Linux.Clipboard;
-using Proxy.Mono.Common.Security;
-using Proxy.Net.Host;
-using Proxy.Net.Mono;
 
 namespace Phd
 {

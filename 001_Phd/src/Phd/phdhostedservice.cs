@@ -45,7 +45,7 @@ namespace Phd
             _logger.LogInformation("PhdHostedService[] initialized");
         }
 
-        public async Task<Empty> SetLogging(ProxyClient.Phlogger.LogLevel Level, UInt64 Flags)
+        public async Task<Empty> SetLogging(Phd.LogLevel Level, UInt64 Flags)
         {
             Debug.Log.WriteInfo("Phd.SetLogging: Level:{0}, Flags:0x{1:X16}", Level, Flags);
             try
@@ -67,7 +67,7 @@ namespace Phd
             LoggingParameters response = new LoggingParameters();
             try
             {
-                response.Level = EvvorioLog.LogManager.LogLevel;
+                response.Level = (Phd.LogLevel)EvvorioLog.LogManager.LogLevel;
                 response.Flags = EvvorioLog.LogManager.DebugFlags;
                 Debug.Log.WriteInfo("Phd.GetLogging: Level:{0}, Flags:0x{1:X16}", response.Level, response.Flags);
             }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Proxy.Mono.Common.EvvorioDataObject;
-using Proxy.Mono.Transport.MsgClient;
 using Proxy.Mono.Transport.MsgServer;
 using Proxy.Mono.Utility.EvvorioCom;
 using Proxy.Mono.Utility.EvvorioLog;
