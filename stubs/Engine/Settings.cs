@@ -324,13 +324,38 @@ namespace Proxy.Mono.Host.PhSettings
             if (notify && before != SaveSettingsInternal(null, true))
             {
                 foreach (SettingsID id in changed)
-                    SettingsChangedOccasionally?.Invoke((int)id);
+                    RaiseSettingsChanged((int)id);
             }
         }
 
+        const int NotifyDelayMs = 500;
+        readonly HashSet<int> pendingChanges_ = new HashSet<int>();
+        Timer notifyTimer_;
+
+        /// <summary>
+        /// Changes are raised occasionally: collected, and raised together once no change has come
+        /// for NotifyDelayMs, after the load that made them has finished.
+        /// </summary>
         public void RaiseSettingsChanged(int id)
         {
-            SettingsChangedOccasionally?.Invoke(id);
+            lock (pendingChanges_)
+            {
+                pendingChanges_.Add(id);
+                notifyTimer_ ??= new Timer(_ => RaisePendingChanges());
+                notifyTimer_.Change(NotifyDelayMs, Timeout.Infinite);
+            }
+        }
+
+        void RaisePendingChanges()
+        {
+            int[] ids;
+            lock (pendingChanges_)
+            {
+                ids = pendingChanges_.OrderBy(id => id).ToArray();
+                pendingChanges_.Clear();
+            }
+            foreach (int id in ids)
+                SettingsChangedOccasionally?.Invoke(id);
         }
 
         string ProfilesText() => string.Join(";", UserModeProfiles.Select(p => string.Join(",", p.Key, p.Description, p.ImageType, p.ImageQuality,
@@ -400,26 +425,15 @@ namespace Proxy.Mono.Host.PhSettings
                 ctx = new SettingsContext(context, workstationID as string ?? Guid.NewGuid().ToString(),
                     hostPIN as string ?? System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6"));
 
-            if (!added)
-                ctx.Settings.SettingsChangedOccasionally += OnChanged;
-            try
-            {
-                ctx.Settings.LoadSettingsInternal(context, json, !added);
-            }
-            finally
-            {
-                ctx.Settings.SettingsChangedOccasionally -= OnChanged;
-            }
-
+            ctx.Settings.LoadSettingsInternal(context, json, !added);
             if (added)
             {
+                ctx.Settings.SettingsChangedOccasionally += (id) => ContextChanged?.Invoke(ctx, id);
                 lock (contexts_)
                     contexts_.Add(ctx);
                 ContextAdded?.Invoke(ctx);
             }
             return ctx;
-
-            void OnChanged(int id) => ContextChanged?.Invoke(ctx, id);
         }
 
         public void UnloadSettingsContext(string context)

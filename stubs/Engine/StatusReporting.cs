@@ -27,8 +27,11 @@ namespace Proxy.Mono.Host.PhServer
                 return;
             }
 
+            GatewayConfig[] configs = Settings.Instance.GatewayConfigs.CopyToArray().Where(c => c.Enabled).ToArray();
+            if (configs.Length == 0)
+                return;
             bool allOk = true;
-            foreach (GatewayConfig config in Settings.Instance.GatewayConfigs.CopyToArray().Where(c => c.Enabled))
+            foreach (GatewayConfig config in configs)
             {
                 StatRpt.Instance.Report(ReportingModuleEventCode.Reporting, config.StationSpecifier);
                 int hr = 0;

@@ -114,6 +114,7 @@ namespace Phd
                 }));
                 AppDomain.CurrentDomain.ProcessExit += (_, __) => lifetime.StopApplication();
                 lifetime.ApplicationStopping.Register(() => Console.Error.WriteLine("Stopping..."));
+                lifetime.ApplicationStopping.Register(() => serviceHost.StopAsync(CancellationToken.None).Wait());
                 lifetime.ApplicationStopped.Register(() => Console.Error.WriteLine("Stopped."));
                 lifetime.ApplicationStarted.Register(() => Console.Error.WriteLine("Started."));
 
