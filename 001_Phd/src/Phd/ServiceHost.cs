@@ -240,6 +240,7 @@ namespace Phd
             // still update running.
             _host.Started += (sender, e) => {
                 running = true;
+                StartTimer();
             };
 
             _host.Stopped += (sender, e) => {
