@@ -59,7 +59,7 @@ namespace PhdAgent
                 Context = Options["context"] ?? "",
                 Isactive = true
             };
-            Print("RegisterAgent", await Daemon.RegisterAgentAsync(registration));
+            Print("RegisterAgent " + registration, await Daemon.RegisterAgentAsync(registration));
 
             var stopped = new TaskCompletionSource();
             using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stopped.TrySetResult(); });
