@@ -2,7 +2,9 @@
 // EvvorioClipboard, Proxy.Mono.Host.PhProtocol): data objects of clipboard formats, and a clipboard
 // message server over a viewer's TCP socket in place of the clipboard protocol. Each message is a
 // 4-byte big-endian length and the bytes, both ways: the viewer's clipboard text in, the host's
-// clipboard text (or a file's contents) out.
+// clipboard text (or a file's contents) out. The viewer's text is UTF-8 with "\n" line endings; in
+// the data objects text is held as the clipboard formats hold it: "\r\n" line endings and a NUL at
+// the end.
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Text;
@@ -170,11 +172,14 @@ namespace Proxy.Mono.Common.EvvorioClipboard
                 byte[] message = new byte[BinaryPrimitives.ReadInt32BigEndian(header)];
                 if (await stream_.ReadAtLeastAsync(message, message.Length, false) < message.Length)
                     break;
-                string text = Encoding.UTF8.GetString(message);
+                string text = Encoding.UTF8.GetString(message).Replace("\r\n", "\n").Replace("\n", "\r\n") + "\0";
                 Proxy.Debug.Log.WriteInfo("ClipboardMessageServer: viewer clipboard of {0} characters", text.Length);
                 Dataset.Clear();
-                Dataset.Add(new FormatEtc { format_ = ProxyDataObject.CF_UNICODETEXT, data_ = Encoding.Unicode.GetBytes(text + "\0") });
-                Dataset.Add(new FormatEtc { format_ = ProxyDataObject.CF_TEXT, data_ = Encoding.ASCII.GetBytes(text + "\0") });
+                foreach (var (format, encoding) in new[] { (ProxyDataObject.CF_UNICODETEXT, Encoding.Unicode), (ProxyDataObject.CF_TEXT, Encoding.ASCII) })
+                {
+                    byte[] data = encoding.GetBytes(text);
+                    Dataset.Add(new FormatEtc { format_ = format, data_ = data, size_ = (uint)data.Length });
+                }
                 await services.GetClientClipboard(this);
             }
         }
@@ -198,7 +203,7 @@ namespace Proxy.Mono.Common.EvvorioClipboard
             FormatEtc text = data.Formats.FirstOrDefault(f => f.format_ == ProxyDataObject.CF_UNICODETEXT)
                 ?? data.Formats.FirstOrDefault(f => f.format_ == ProxyDataObject.CF_TEXT);
             if (text?.data_ != null)
-                Send(Encoding.UTF8.GetBytes(((string)data.FormatValue(text)).TrimEnd('\0')));
+                Send(Encoding.UTF8.GetBytes(((string)data.FormatValue(text)).TrimEnd('\0').Replace("\r\n", "\n")));
 
             foreach (FormatEtc file in data.Formats.Where(f => data.FormatName(f.format_) == "FileContents").ToList())
             {
@@ -221,6 +226,11 @@ namespace Proxy.Mono.Common.EvvorioClipboard
                     Send(contents.ToArray());
                 }
             }
+
+            data.BeginEnumErrors();
+            while (data.EnumNextError(out Record error) == 0)
+                Proxy.Debug.Log.WriteError("ClipboardMessageServer: host clipboard error {0}", string.Join(", ", error.Fields.Values));
+            data.EndEnumErrors();
         }
     }
 
