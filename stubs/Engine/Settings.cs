@@ -314,8 +314,11 @@ namespace Proxy.Mono.Host.PhSettings
                     GatewayConfigs.Clear();
                 foreach (GatewayConfig config in gateways)
                 {
-                    GatewayConfigs.RemoveAll(c => c.Key == config.Key);
-                    GatewayConfigs.Add(config);
+                    int index = GatewayConfigs.FindIndex(c => c.Key == config.Key);
+                    if (index >= 0)
+                        GatewayConfigs[index] = config;
+                    else
+                        GatewayConfigs.Add(config);
                 }
                 if (old != GatewayConfigs.Serialize(true).ToString())
                     changed.Add(SettingsID.GatewayConfigs);

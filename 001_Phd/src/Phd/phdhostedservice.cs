@@ -585,7 +585,7 @@ namespace Phd
                                         if (rootgatewayconfig != null)
                                         {
                                             Debug.Log.WriteInfo("PutSettingsJson: and updated root config Key:{0}, Station:{1}, CertError.Action:{2}=>{3}",
-                                                rootgatewayconfig.Key, rootgatewayconfig.StationSpecifier, rootgatewayconfig.CertError.Action, newcfg.CertError.Action);
+                                                rootgatewayconfig.Key, rootgatewayconfig.StationSpecifier, rootgatewayconfig.CertError?.Action, newcfg.CertError.Action);
                                             rootgatewayconfig.CertError = newcfg.CertError;
                                         }
                                     }
