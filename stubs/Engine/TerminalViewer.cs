@@ -2,6 +2,7 @@
 // program's terminal frontend and the frontend's output back, until either side ends.
 using System.Net.Sockets;
 using Proxy.Mono.Host.EvvorioTerminalFrontendLib;
+using Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux;
 using Proxy.Mono.Host.PhSettings;
 
 namespace Proxy.Mono.Host.PhServer
@@ -17,7 +18,52 @@ namespace Proxy.Mono.Host.PhServer
         /// </summary>
         public static void Run(Func<IDOTNETTerminalFrontend> factory, NetworkStream stream)
         {
-            Proxy.Debug.Log.WriteInfo("TerminalViewer: no terminal frontend for user {0}", Status.Instance.User);
+            string user = Status.Instance.User;
+            bool loggedIn = user != "Not-Logged-In";
+            IDOTNETTerminalFrontend frontend;
+            try
+            {
+                frontend = factory();
+                frontend.Start(loggedIn ? ProcessApi.GetUserID(user) : 0, Width, Height, !loggedIn);
+            }
+            catch (Exception e)
+            {
+                Proxy.Debug.Log.WriteError("TerminalViewer: no terminal for user {0}", user);
+                Proxy.Debug.Log.WriteException(e);
+                stream.Dispose();
+                return;
+            }
+            Proxy.Debug.Log.WriteInfo("TerminalViewer: terminal started for user {0}", user);
+
+            // Viewer to shell; the viewer's end stops the shell.
+            Task.Run(() =>
+            {
+                byte[] buffer = new byte[4096];
+                try
+                {
+                    int count;
+                    while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+                        frontend.Write(buffer, 0, count);
+                }
+                catch (Exception)
+                {
+                }
+                frontend.Stop();
+            });
+
+            // Shell to viewer; the shell's end closes the socket.
+            byte[] data = new byte[4096];
+            try
+            {
+                int read;
+                while ((read = frontend.Read(ref data, 0, data.Length)) > 0)
+                    stream.Write(data, 0, read);
+            }
+            catch (Exception)
+            {
+            }
+            Proxy.Debug.Log.WriteInfo("TerminalViewer: terminal for user {0} ended", user);
+            frontend.Stop();
             stream.Dispose();
         }
     }

@@ -93,6 +93,7 @@ namespace Phd
 
             Proxy.Mono.Common.EvvorioClipboard.ClipboardMessageServerManager.Instance.Services = new ClipboardServicesForPhd(serviceHost_);
             Server.Instance.RemoteControlClientConnected += OnRemoteControlClientConnected;
+            Server.Instance.TerminalFrontendFactory = () => new Proxy.Mono.Host.EvvorioTerminalFrontendLib.DOTNETTerminalFrontend();
         }
 
         public void Start()

@@ -21,6 +21,9 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             [MarshalAs(UnmanagedType.LPStr)] string name);
 
         [DllImport("libc", SetLastError = true)]
+        public static extern IntPtr getpwuid(uint uid);
+
+        [DllImport("libc", SetLastError = true)]
         public static extern IntPtr getgrnam(
             [MarshalAs(UnmanagedType.LPStr)] string name);
 
@@ -32,6 +35,16 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
 
             var passwd = Marshal.PtrToStructure<passwd>(pwd);
             return passwd.pw_uid;
+        }
+
+        public static string GetUserName(uint uid)
+        {
+            IntPtr pwd = getpwuid(uid);
+            if (pwd == IntPtr.Zero)
+                throw new ArgumentException($"User with uid {uid} not found");
+
+            var passwd = Marshal.PtrToStructure<passwd>(pwd);
+            return Marshal.PtrToStringAnsi(passwd.pw_name);
         }
 
         public struct passwd

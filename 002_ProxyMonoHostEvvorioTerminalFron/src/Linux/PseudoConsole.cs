@@ -37,6 +37,8 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
 
         public void Dispose()
         {
+            PseudoConsoleApi.close(slaveFd);
+            PseudoConsoleApi.close(masterFd);
         }
     }
 }
