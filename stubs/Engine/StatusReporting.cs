@@ -46,7 +46,7 @@ namespace Proxy.Mono.Host.PhServer
                 }
                 catch (Exception e)
                 {
-                    hr = (e.InnerException ?? e).HResult;
+                    hr = StatRpt.HResultOf(e);
                 }
                 config.LastStatus = hr;
                 config.IsConnectionActive = hr == 0;
@@ -92,6 +92,20 @@ namespace Proxy.Mono.Host.PhServer
             LastStatusReportingProgress = Tuple.Create(eventCode, info);
             StatusReportingProgress?.Invoke(eventCode, info);
         }
+
+        /// <summary>
+        /// The HRESULT of a failed connection: a socket error as a Win32 HRESULT (refused gives
+        /// 0x8007274D), a timeout as ERROR_TIMEOUT (0x800705B4), anything else its own HResult.
+        /// </summary>
+        public static int HResultOf(Exception e)
+        {
+            e = e is AggregateException && e.InnerException != null ? e.InnerException : e;
+            if (e is SocketException se)
+                return unchecked((int)(0x80070000u | ((uint)se.SocketErrorCode & 0xFFFF)));
+            if (e is OperationCanceledException || e is TimeoutException)
+                return unchecked((int)0x800705B4);
+            return e.HResult;
+        }
     }
 
     /// <summary>
@@ -132,7 +146,7 @@ namespace Proxy.Mono.Host.PhServer
                 }
                 catch (Exception e)
                 {
-                    hr = e is OperationCanceledException ? unchecked((int)0x800705B4) /* timeout */ : e.HResult;
+                    hr = StatRpt.HResultOf(e);
                     message = e.Message;
                 }
                 if (!cancel_.IsCancellationRequested)
@@ -150,7 +164,7 @@ namespace Proxy.Mono.Host.PhServer
 namespace Proxy.Mono.Transport.EvvorioNetClient
 {
     /// <summary>
-    /// A protocol and port written as "TCP:2303".
+    /// A protocol and port written as "TCP:2303". A missing or unreadable port is 0.
     /// </summary>
     public class ProtocolAndPort
     {
@@ -158,7 +172,7 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         {
             string[] parts = protocolAndPort.Split(':');
             Protocol = parts[0];
-            Port = parts.Length > 1 ? int.Parse(parts[1]) : 0;
+            Port = parts.Length > 1 && int.TryParse(parts[1], out int port) ? port : 0;
         }
 
         public ProtocolAndPort(string protocol, int port)
