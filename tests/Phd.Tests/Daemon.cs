@@ -5,6 +5,9 @@ using System.Text;
 using Grpc.Net.Client;
 using Phd;
 
+// Each test starts its own daemon; one at a time keeps their timings within reach on a small machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Phd.Tests;
 
 /// <summary>
