@@ -409,7 +409,15 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 
         public void SetWaitingForPermissionToConnect(bool waiting) => SendRecord(RecordTag.WaitingForPermission, new[] { (byte)(waiting ? 1 : 0) });
         public void SendSysFyiShowMessage(uint messageId, ushort arg, string text) => SendRecord(RecordTag.ShowMessage, Encoding.UTF8.GetBytes(string.Format("{0:X8} {1} {2}", messageId, arg, text)));
-        public void SendError(int error) => SendRecord(RecordTag.Error, Encoding.ASCII.GetBytes(string.Format("0x{0:X8}", error)));
+        /// <summary>
+        /// An error is the host's last word: the connection ends after it.
+        /// </summary>
+        public void SendError(int error)
+        {
+            SendRecord(RecordTag.Error, Encoding.ASCII.GetBytes(string.Format("0x{0:X8}", error)));
+            Close(false);
+        }
+
         public void SendMediumControlFyiActualProtocol(ushort protocol) => SendRecord(RecordTag.ActualProtocol, Words(protocol));
         public void SendMediumStartSequence() => SendRecord(RecordTag.MediumStart, Array.Empty<byte>());
         public void SendMediumStopSequence() => SendRecord(RecordTag.MediumStop, Array.Empty<byte>());

@@ -88,6 +88,9 @@ namespace Proxy.Mono.Host.PhServer
                 switch (application)
                 {
                     case 1:
+                        // This server is the root settings' listener, so its sessions run in the
+                        // root context (root agents are registered with context "Root").
+                        Status.Instance.ConnectedContext = "Root";
                         RemoteControlClientConnected?.Invoke(this, new ClientApplication(socket, stream));
                         break;
                     case 2:

@@ -149,12 +149,12 @@ namespace Phd
         }
 
         /// <summary>
-        /// The parameters of the permission request that is waiting for an answer; an agent that
-        /// registers or becomes active is asked with them.
+        /// The parameters of the permission request that no agent has been asked yet; an agent that
+        /// registers or becomes active is asked with them, and the request no longer waits for one.
         /// </summary>
         public Tuple<int, int, IHostApplication, string> ResetPermissionToConnectParams()
         {
-            return permissionParams_ ?? Tuple.Create(0, PermissionToConnectTimeoutSecs, (IHostApplication)null, "");
+            return Interlocked.Exchange(ref permissionParams_, null) ?? Tuple.Create(0, PermissionToConnectTimeoutSecs, (IHostApplication)null, "");
         }
 
         private bool StopApplications(int reason)
@@ -216,8 +216,8 @@ namespace Phd
 
         /// <summary>
         /// Blocks until the active agent answers through PermissionToConnectGranted, or the timeout
-        /// passes (denied). With no agent the request waits, marked by WaitingForPermissionToConnect,
-        /// for an agent to register.
+        /// passes (denied). With no agent to ask the request is marked by WaitingForPermissionToConnect
+        /// until an agent registers or becomes active and is asked.
         /// </summary>
         public bool RequestPermissionToConnect(string gatewayName, IHostApplication application, string displayName)
         {
@@ -235,16 +235,18 @@ namespace Phd
                 hostUI_.PermissionGrantedEvent += handler;
                 try
                 {
-                    permissionParams_ = Tuple.Create(1, PermissionToConnectTimeoutSecs, application, gatewayName);
-                    StatusUpdate?.Invoke(this, EventArgs.Empty);
-                    hostUI_.RequestPermissionToConnectEx("RemoteControl", 1, PermissionToConnectTimeoutSecs, application, gatewayName);
+                    if (!hostUI_.RequestPermissionToConnectEx("RemoteControl", 1, PermissionToConnectTimeoutSecs, application, gatewayName))
+                    {
+                        permissionParams_ = Tuple.Create(1, PermissionToConnectTimeoutSecs, application, gatewayName);
+                        StatusUpdate?.Invoke(this, EventArgs.Empty);
+                    }
                     answered.Wait(TimeSpan.FromSeconds(PermissionToConnectTimeoutSecs));
                 }
                 finally
                 {
                     hostUI_.PermissionGrantedEvent -= handler;
-                    permissionParams_ = null;
-                    StatusUpdate?.Invoke(this, EventArgs.Empty);
+                    if (Interlocked.Exchange(ref permissionParams_, null) != null)
+                        StatusUpdate?.Invoke(this, EventArgs.Empty);
                 }
             }
             Proxy.Debug.Log.WriteInfo("Host.RequestPermissionToConnect from {0} via {1}: {2}", displayName, gatewayName, granted ? "granted" : "denied");
@@ -280,6 +282,6 @@ namespace Phd
         private ServiceHost serviceHost_;
         private HostUI hostUI_;
         private readonly List<IHostApplication> applications_ = new List<IHostApplication>();
-        private volatile Tuple<int, int, IHostApplication, string> permissionParams_;
+        private Tuple<int, int, IHostApplication, string> permissionParams_;
     }
 }
