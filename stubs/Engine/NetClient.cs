@@ -299,10 +299,13 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         readonly Socket socket_;
         readonly NetworkStream stream_;
         readonly object writeLock_ = new object();
-        readonly Pipe input_ = new Pipe();
+        // Unbounded, so the socket is read to its end (and Disconnected raised) even when nobody
+        // reads the input any more.
+        readonly Pipe input_ = new Pipe(new PipeOptions(pauseWriterThreshold: 0));
         ActiveUserRecord user_;
         WireProtocolViewerEnteredJointArgs viewer_;
         int closed_;
+        int reading_;
 
         public event EventHandler<DisconnectedEventArgs> Disconnected;
         public event EventHandler<ErrorEventArgs> GeneralFailureError;
@@ -401,10 +404,15 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 
         static byte[] Words(params ulong[] values) => Encoding.ASCII.GetBytes(string.Join(" ", values));
 
+        /// <summary>
+        /// Each start of the incoming medium is told to the viewer; reading the viewer's input
+        /// begins with the first.
+        /// </summary>
         public void RequestStartIncoming()
         {
             SendRecord(RecordTag.StartIncoming, Array.Empty<byte>());
-            BeginReading?.Invoke(this, EventArgs.Empty);
+            if (Interlocked.Exchange(ref reading_, 1) == 0)
+                BeginReading?.Invoke(this, EventArgs.Empty);
         }
 
         public void SetWaitingForPermissionToConnect(bool waiting) => SendRecord(RecordTag.WaitingForPermission, new[] { (byte)(waiting ? 1 : 0) });

@@ -39,7 +39,7 @@ public sealed class TestAgent : IAsyncDisposable
         agent.app_ = builder.Build();
         agent.app_.MapGrpcService<RecordingPha>();
         foreach (object service in new object[] { phs, phcla }.Where(s => s != null))
-            typeof(GrpcEndpointRouteBuilderExtensions).GetMethod("MapGrpcService")!.MakeGenericMethod(service.GetType()).Invoke(null, new object[] { agent.app_ });
+            typeof(GrpcEndpointRouteBuilderExtensions).GetMethods().Single(m => m.Name == "MapGrpcService" && m.GetParameters().Length == 1).MakeGenericMethod(service.GetType()).Invoke(null, new object[] { agent.app_ });
         await agent.app_.StartAsync();
 
         string address = agent.app_.Urls.First();
