@@ -299,10 +299,13 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         readonly Socket socket_;
         readonly NetworkStream stream_;
         readonly object writeLock_ = new object();
-        readonly Pipe input_ = new Pipe();
+        // Unbounded, so the socket is read to its end (and Disconnected raised) even when nobody
+        // reads the input any more.
+        readonly Pipe input_ = new Pipe(new PipeOptions(pauseWriterThreshold: 0));
         ActiveUserRecord user_;
         WireProtocolViewerEnteredJointArgs viewer_;
         int closed_;
+        int reading_;
 
         public event EventHandler<DisconnectedEventArgs> Disconnected;
         public event EventHandler<ErrorEventArgs> GeneralFailureError;
@@ -401,15 +404,28 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 
         static byte[] Words(params ulong[] values) => Encoding.ASCII.GetBytes(string.Join(" ", values));
 
+        /// <summary>
+        /// Each start of the incoming medium is told to the viewer; reading the viewer's input
+        /// begins with the first.
+        /// </summary>
         public void RequestStartIncoming()
         {
             SendRecord(RecordTag.StartIncoming, Array.Empty<byte>());
-            BeginReading?.Invoke(this, EventArgs.Empty);
+            if (Interlocked.Exchange(ref reading_, 1) == 0)
+                BeginReading?.Invoke(this, EventArgs.Empty);
         }
 
         public void SetWaitingForPermissionToConnect(bool waiting) => SendRecord(RecordTag.WaitingForPermission, new[] { (byte)(waiting ? 1 : 0) });
         public void SendSysFyiShowMessage(uint messageId, ushort arg, string text) => SendRecord(RecordTag.ShowMessage, Encoding.UTF8.GetBytes(string.Format("{0:X8} {1} {2}", messageId, arg, text)));
-        public void SendError(int error) => SendRecord(RecordTag.Error, Encoding.ASCII.GetBytes(string.Format("0x{0:X8}", error)));
+        /// <summary>
+        /// An error is the host's last word: the connection ends after it.
+        /// </summary>
+        public void SendError(int error)
+        {
+            SendRecord(RecordTag.Error, Encoding.ASCII.GetBytes(string.Format("0x{0:X8}", error)));
+            Close(false);
+        }
+
         public void SendMediumControlFyiActualProtocol(ushort protocol) => SendRecord(RecordTag.ActualProtocol, Words(protocol));
         public void SendMediumStartSequence() => SendRecord(RecordTag.MediumStart, Array.Empty<byte>());
         public void SendMediumStopSequence() => SendRecord(RecordTag.MediumStop, Array.Empty<byte>());
