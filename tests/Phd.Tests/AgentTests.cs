@@ -36,11 +36,11 @@ public class AgentTests
     {
         using var daemon = new Daemon().Started();
         await using var dead = await TestAgent.Start(daemon, "alice");
+        var query = new SettingsContextClientMessage { Context = "", Socket = dead.Socket };
+        Assert.NotEqual(AgentNoLongerRegistered, daemon.Client.LastStatusReportingProgress(query).EventCode);
         await dead.Kill();
 
         // Within seconds the agent check has dropped it: the daemon answers that it is no longer registered.
-        var query = new SettingsContextClientMessage { Context = "", Socket = dead.Socket };
-        Assert.NotEqual(AgentNoLongerRegistered, daemon.Client.LastStatusReportingProgress(query).EventCode);
         Daemon.Until(() => daemon.Client.LastStatusReportingProgress(query).EventCode == AgentNoLongerRegistered, 15, "the dead agent to be dropped");
     }
 
