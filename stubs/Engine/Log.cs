@@ -123,15 +123,13 @@ namespace Proxy.Mono.Utility.EvvorioLog
             name_ = name;
         }
 
-        public static string LogFilePath { get; private set; }
-
         public static void Setup(string logDirectory, string logBaseName, LogLevel level)
         {
             lock (lock_)
             {
                 writer_?.Dispose();
-                LogFilePath = Path.Combine(logDirectory, logBaseName + ".log");
-                writer_ = new StreamWriter(new FileStream(LogFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), Encoding.UTF8) { AutoFlush = true };
+                string path = Path.Combine(logDirectory, logBaseName + ".log");
+                writer_ = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), Encoding.UTF8) { AutoFlush = true };
                 LogManager.LogLevel = level;
             }
         }

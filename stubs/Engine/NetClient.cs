@@ -96,20 +96,15 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
         }
 
         public WireProtocolViewerEnteredJointArgs(long appId, int typeFlags, Guid wksId, Guid processId, string displayName, string authenticatedName, string protocol, string address)
+            : this(Guid.Empty, wksId, processId, typeFlags, displayName, authenticatedName, protocol, address)
         {
+            AppIdIsGuid = false;
             AppId_I64 = appId;
-            WksId = wksId;
-            ProcessId = processId;
-            TypeFlags = typeFlags;
-            DisplayName = displayName;
-            AuthenticatedName = authenticatedName;
-            Protocol = protocol;
-            Address = address;
         }
 
-        public bool AppIdIsGuid { get; }
+        public bool AppIdIsGuid { get; private set; }
         public Guid AppId_Guid { get; }
-        public long AppId_I64 { get; }
+        public long AppId_I64 { get; private set; }
         public Guid WksId { get; }
         public Guid ProcessId { get; }
         public int TypeFlags { get; }

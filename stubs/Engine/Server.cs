@@ -39,8 +39,6 @@ namespace Proxy.Mono.Host.PhServer
 
         TcpListener listener_;
 
-        public int Port => ((IPEndPoint)listener_?.LocalEndpoint)?.Port ?? 0;
-
         public void Start()
         {
             ProtocolDescriptor tcp = Settings.Instance.Protocols.ByName("TCP");
