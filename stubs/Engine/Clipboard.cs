@@ -104,14 +104,14 @@ namespace Proxy.Mono.Common.EvvorioDataObject
         public virtual object FormatValue(FormatEtc fmtetc) => fmtetc.data_;
         public virtual uint RegisterFormat(string formatName) => uint.MaxValue;
         public virtual uint FormatFromName(string format) => RegisterFormat(format);
-        public virtual byte[] DataFromObject(uint format, object obj) => throw new NotSupportedException();
+        public abstract byte[] DataFromObject(uint format, object obj);
         public virtual int BeginEnumErrors() => 0;
         public virtual int EnumNextError(out Record record) { record = null; return 1; }
         public virtual int EndEnumErrors() => 0;
-        public virtual int BeginEnumData(FormatEtc fmtetc) => throw new NotSupportedException();
+        public abstract int BeginEnumData(FormatEtc fmtetc);
         public virtual byte[] EnumNextData(int n) => null;
         public virtual int EndEnumData() => 0;
-        protected virtual Stream GetWriteStreamForFile(string filename) => throw new NotSupportedException();
+        protected abstract Stream GetWriteStreamForFile(string filename);
         protected virtual FileSystemInfo GetFileSystemInfo(string filename) => new FileInfo(filename);
         protected virtual Stream GetReadStreamForFile(string filename) => File.OpenRead(filename);
     }

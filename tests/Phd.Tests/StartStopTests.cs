@@ -10,7 +10,8 @@ public class StartStopTests
     {
         using var daemon = new Daemon().Started();
 
-        Assert.Contains($"Kestrel is listening on address: http://127.0.0.1:{daemon.GrpcPort}", daemon.Output);
+        // Standard output is read asynchronously, so it may trail the port file a little.
+        Daemon.Until(() => daemon.Output.Contains($"Kestrel is listening on address: http://127.0.0.1:{daemon.GrpcPort}"), 10, "the listening line");
         Assert.Matches(@"Phd Version: \S+, Block No: 1025, PID: \d+", daemon.Output);
         Assert.True(File.Exists(daemon.LogFile));
 
