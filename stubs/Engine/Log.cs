@@ -76,15 +76,13 @@ namespace Proxy.Mono.Utility.EvvorioLog
             {
                 text = format + " " + string.Join(", ", arguments);
             }
-            string source = owner == null ? name_ : string.Format("{0} {1}[{2:X8}]", name_, owner.GetType().Name, RuntimeHelpers_GetHash(owner));
+            string source = owner == null ? name_ : string.Format("{0} {1}[{2:X8}]", name_, owner.GetType().Name, System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(owner));
             var logger = LogManager.EvvorioLog;
             if (level == LogLevel.Error)
                 logger?.WriteError("{0}: {1}", source, text);
             else
                 logger?.WriteInfo("{0}: {1}", source, text);
         }
-
-        static int RuntimeHelpers_GetHash(object o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
     }
 
     /// <summary>
@@ -110,9 +108,27 @@ namespace Proxy.Mono.Utility.EvvorioLog
     }
 
     /// <summary>
+    /// The common logger interface over one line writer: each call is formatted into a line of the
+    /// given level.
+    /// </summary>
+    public abstract class LineLogger : IEvvorioCommonLogger
+    {
+        protected abstract void WriteLine(string level, string text);
+
+        void Write(string level, string format, object[] arguments) => WriteLine(level, string.Format(format, arguments));
+
+        void IEvvorioCommonLogger.WriteException(string context, Exception ex) { Write("ERROR", "{0}: {1}", new object[] { context, ex }); }
+        void IEvvorioCommonLogger.WriteError(string format, params object[] arguments) { Write("ERROR", format, arguments); }
+        void IEvvorioCommonLogger.WriteWarning(string format, params object[] arguments) { Write("WARN", format, arguments); }
+        void IEvvorioCommonLogger.WriteInfo(string format, params object[] arguments) { Write("INFO", format, arguments); }
+        void IEvvorioCommonLogger.WriteDebug(string format, params object[] arguments) { Write("DEBUG", format, arguments); }
+        void IEvvorioCommonLogger.WriteDebugData(string format, params object[] arguments) { Write("DEBUG", format, arguments); }
+    }
+
+    /// <summary>
     /// Writes to LOGDIR/BASENAME.log; Setup opens the file, Shutdown closes it.
     /// </summary>
-    public class LinuxFileLogger : IEvvorioCommonLogger
+    public class LinuxFileLogger : LineLogger
     {
         static readonly object lock_ = new object();
         static StreamWriter writer_;
@@ -158,40 +174,28 @@ namespace Proxy.Mono.Utility.EvvorioLog
             }
         }
 
-        void Write(string level, string format, object[] arguments)
+        protected override void WriteLine(string level, string text)
         {
             string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}:{2}] {3} {4}", DateTime.Now, Environment.ProcessId,
-                Environment.CurrentManagedThreadId, level, string.Format(format, arguments));
+                Environment.CurrentManagedThreadId, level, text);
             lock (lock_)
             {
                 writer_?.WriteLine(line);
             }
         }
 
-        void IEvvorioCommonLogger.WriteException(string context, Exception ex) { Write("ERROR", "{0}: {1}", new object[] { context, ex }); }
-        void IEvvorioCommonLogger.WriteError(string format, params object[] arguments) { Write("ERROR", format, arguments); }
-        void IEvvorioCommonLogger.WriteWarning(string format, params object[] arguments) { Write("WARN", format, arguments); }
-        void IEvvorioCommonLogger.WriteInfo(string format, params object[] arguments) { Write("INFO", format, arguments); }
-        void IEvvorioCommonLogger.WriteDebug(string format, params object[] arguments) { Write("DEBUG", format, arguments); }
-        void IEvvorioCommonLogger.WriteDebugData(string format, params object[] arguments) { Write("DEBUG", format, arguments); }
     }
 
     /// <summary>
     /// The fallback logger when no log directory can be written: lines go to stderr.
     /// </summary>
-    public class SystemDiagnosticsLogger : IEvvorioCommonLogger
+    public class SystemDiagnosticsLogger : LineLogger
     {
-        static void Write(string level, string format, object[] arguments)
+        protected override void WriteLine(string level, string text)
         {
-            Console.Error.WriteLine("{0} {1}", level, string.Format(format, arguments));
+            Console.Error.WriteLine("{0} {1}", level, text);
         }
 
-        void IEvvorioCommonLogger.WriteException(string context, Exception ex) { Write("ERROR", "{0}: {1}", new object[] { context, ex }); }
-        void IEvvorioCommonLogger.WriteError(string format, params object[] arguments) { Write("ERROR", format, arguments); }
-        void IEvvorioCommonLogger.WriteWarning(string format, params object[] arguments) { Write("WARN", format, arguments); }
-        void IEvvorioCommonLogger.WriteInfo(string format, params object[] arguments) { Write("INFO", format, arguments); }
-        void IEvvorioCommonLogger.WriteDebug(string format, params object[] arguments) { Write("DEBUG", format, arguments); }
-        void IEvvorioCommonLogger.WriteDebugData(string format, params object[] arguments) { Write("DEBUG", format, arguments); }
     }
 }
 

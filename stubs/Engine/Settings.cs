@@ -220,12 +220,8 @@ namespace Proxy.Mono.Host.PhSettings
                 { "stationName", StationName },
                 { "requirePermissionToConnect", RequirePermissionToConnect },
                 { "currentProfileKey", CurrentProfileKey },
-                { "userModeProfiles", new JsonArray(UserModeProfiles.Select(p => (JsonValue)new JsonObject {
-                    { "key", p.Key }, { "description", p.Description }, { "imageType", p.ImageType }, { "imageQuality", p.ImageQuality },
-                    { "foregroundPollingFrequency", p.ForegroundPollingFrequency }, { "backgroundPollingFrequency", p.BackgroundPollingFrequency },
-                    { "captureFrequency", p.CaptureFrequency }, { "bandwidthLimit", p.BandwidthLimit } })) },
-                { "protocols", new JsonArray(Protocols.Select(p => (JsonValue)new JsonObject {
-                    { "name", p.Name }, { "enabled", p.IsEnabled }, { "port", p.Port } })) },
+                { "userModeProfiles", ProfilesJson() },
+                { "protocols", ProtocolsJson() },
                 { "gatewayConfigs", GatewayConfigs.Serialize(persistent) }
             };
             if (!persistent)
@@ -235,6 +231,14 @@ namespace Proxy.Mono.Host.PhSettings
             }
             return json.ToString();
         }
+
+        JsonArray ProfilesJson() => new JsonArray(UserModeProfiles.Select(p => (JsonValue)new JsonObject {
+            { "key", p.Key }, { "description", p.Description }, { "imageType", p.ImageType }, { "imageQuality", p.ImageQuality },
+            { "foregroundPollingFrequency", p.ForegroundPollingFrequency }, { "backgroundPollingFrequency", p.BackgroundPollingFrequency },
+            { "captureFrequency", p.CaptureFrequency }, { "bandwidthLimit", p.BandwidthLimit } }));
+
+        JsonArray ProtocolsJson() => new JsonArray(Protocols.Select(p => (JsonValue)new JsonObject {
+            { "name", p.Name }, { "enabled", p.IsEnabled }, { "port", p.Port } }));
 
         /// <summary>
         /// Replaces the settings with the given JSON; keys it lacks keep their values. The JSON is
@@ -281,7 +285,6 @@ namespace Proxy.Mono.Host.PhSettings
             }
 
             var changed = new List<SettingsID>();
-            string before = SaveSettingsInternal(null, true);
             if (stationName != StationName)
                 changed.Add(SettingsID.StationName);
             if (requirePermission != RequirePermissionToConnect)
@@ -293,18 +296,18 @@ namespace Proxy.Mono.Host.PhSettings
             CurrentProfileKey = profileKey;
             if (profiles != null)
             {
-                string old = ProfilesText();
+                string old = ProfilesJson().ToString();
                 UserModeProfiles.Clear();
                 UserModeProfiles.AddRange(profiles);
-                if (old != ProfilesText())
+                if (old != ProfilesJson().ToString())
                     changed.Add(SettingsID.UserModeProfiles);
             }
             if (protocols != null)
             {
-                string old = string.Join(";", Protocols.Select(p => p.Name + p.IsEnabled + p.Port));
+                string old = ProtocolsJson().ToString();
                 Protocols.Clear();
                 Protocols.AddRange(protocols);
-                if (old != string.Join(";", Protocols.Select(p => p.Name + p.IsEnabled + p.Port)))
+                if (old != ProtocolsJson().ToString())
                     changed.Add(SettingsID.Protocols);
             }
             if (gateways != null)
@@ -324,7 +327,7 @@ namespace Proxy.Mono.Host.PhSettings
                     changed.Add(SettingsID.GatewayConfigs);
             }
 
-            if (notify && before != SaveSettingsInternal(null, true))
+            if (notify)
             {
                 foreach (SettingsID id in changed)
                     RaiseSettingsChanged((int)id);
@@ -360,9 +363,6 @@ namespace Proxy.Mono.Host.PhSettings
             foreach (int id in ids)
                 SettingsChangedOccasionally?.Invoke(id);
         }
-
-        string ProfilesText() => string.Join(";", UserModeProfiles.Select(p => string.Join(",", p.Key, p.Description, p.ImageType, p.ImageQuality,
-            p.ForegroundPollingFrequency, p.BackgroundPollingFrequency, p.CaptureFrequency, p.BandwidthLimit)));
 
         /// <summary>
         /// The application options sent to viewers: option 1 is whether permission to connect is
@@ -426,7 +426,7 @@ namespace Proxy.Mono.Host.PhSettings
             bool added = ctx == null;
             if (added)
                 ctx = new SettingsContext(context, workstationID as string ?? Guid.NewGuid().ToString(),
-                    hostPIN as string ?? System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6"));
+                    hostPIN as string ?? EvvorioConfig.WorkstationConfig.NewHostPIN());
 
             ctx.Settings.LoadSettingsInternal(context, json, !added);
             if (added)

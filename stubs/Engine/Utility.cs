@@ -238,6 +238,8 @@ namespace Proxy.Mono.Utility.EvvorioConfig
             }
         }
 
+        public static string NewHostPIN() => System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
+
         public string HostPIN
         {
             get
@@ -245,7 +247,7 @@ namespace Proxy.Mono.Utility.EvvorioConfig
                 Global.Handler.GetValue("HostPIN", out string pin);
                 if (string.IsNullOrEmpty(pin))
                 {
-                    pin = System.Security.Cryptography.RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
+                    pin = NewHostPIN();
                     Global.Handler.SetValue("HostPIN", pin);
                 }
                 return pin;
