@@ -12,7 +12,8 @@ namespace Phd.Tests;
 
 /// <summary>
 /// The built daemon, started as its own process with a fresh PHD_HOME and driven over gRPC the way
-/// agents drive it. The root settings file is written first, with the viewer port given.
+/// agents drive it. The root settings file is written first, with the viewer port given. Like a
+/// service manager, it starts the daemon as the leader of its own session, with no controlling terminal.
 /// </summary>
 public sealed class Daemon : IDisposable
 {
@@ -34,7 +35,8 @@ public sealed class Daemon : IDisposable
         if (home == null)
             File.WriteAllText(settingsFile, settingsJson ?? $"{{\"protocols\":[{{\"name\":\"TCP\",\"enabled\":true,\"port\":{ViewerPort}}}]}}");
 
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        var start = new ProcessStartInfo("setsid") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        start.ArgumentList.Add("dotnet");
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Phd.dll"));
         foreach (string arg in args)
             start.ArgumentList.Add(arg);

@@ -125,7 +125,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             }
 
             // Open slave PTY
-            slaveFd = open(slaveName, O_RDWR);
+            slaveFd = open(slaveName, O_RDWR | O_NOCTTY);
             if (slaveFd == -1)
             {
                 close(masterFd);
