@@ -271,6 +271,8 @@ namespace Proxy.Mono.Common.EvvorioClipboard
                 lock (servers_)
                     servers_.Remove(server);
                 stream.Dispose();
+                // The viewer's clipboard ends with its connection.
+                Services?.StopClipboard();
             });
         }
 

@@ -10,6 +10,7 @@ using Proxy.Mono.Host.EvvorioTerminalFrontendLib;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Transport.EvvorioNetClient;
 using Proxy.Mono.Utility.EvvorioPlatformInfo;
+using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig;
 
 namespace Proxy.Mono.Host.PhServer
 {
@@ -89,6 +90,10 @@ namespace Proxy.Mono.Host.PhServer
                         // This server is the root settings' listener, so its sessions run in the
                         // root context (root agents are registered with context "Root").
                         Status.Instance.ConnectedContext = "Root";
+                        // The session's parameters, read back by GetSessionParameters.
+                        EvvorioConfig.Global.Handler.SetValue("ProxySharedMemoryBlock_protocol", new ProtocolAndPort("TCP", ((IPEndPoint)socket.LocalEndPoint).Port).ToString());
+                        EvvorioConfig.Global.Handler.SetValue("ProxySharedMemoryBlock_station", ServerMgr.Instance.NetworkName.ToString());
+                        EvvorioConfig.Global.Handler.SetValue("ProxySharedMemoryBlock_gateway", socket.RemoteEndPoint?.ToString() ?? "");
                         RemoteControlClientConnected?.Invoke(this, new ClientApplication(socket, stream));
                         break;
                     case 2:

@@ -3,6 +3,7 @@
 // System.Json, and the host status.
 using System.Json;
 using Proxy.Mono.Common.Host;
+using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Transport.EvvorioNetClient.Asf;
 using Proxy.Mono.Utility.EvvorioCom;
 using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig;
@@ -195,11 +196,27 @@ namespace Proxy.Mono.Host.PhSettings
         public Settings(SettingsContext context)
         {
             context_ = context;
+            StationName = "%USER%@%HOST%";
             UserModeProfiles.Add(new UserModeProfile("Default", 1, 75, 10, 2, 5, -1, "0"));
             Protocols.Add(new ProtocolDescriptor { Name = "TCP", IsEnabled = true, Port = 2303 });
         }
 
-        public string StationName { get; set; } = "%USER%@%HOST%";
+        string stationName_;
+
+        /// <summary>
+        /// The root settings' station name is also the template of the station name the server
+        /// reports.
+        /// </summary>
+        public string StationName
+        {
+            get => stationName_;
+            set
+            {
+                stationName_ = value;
+                if (context_ == null)
+                    ServerMgr.Instance.NetworkName.SetTemplate(value);
+            }
+        }
         public bool RequirePermissionToConnect { get; set; }
         public string CurrentProfileKey { get; set; } = "0";
         public GatewayConfigList GatewayConfigs { get; } = new GatewayConfigList();

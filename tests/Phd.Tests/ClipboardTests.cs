@@ -66,6 +66,10 @@ public class ClipboardTests
         cla.Clipboard = new[] { new gRPCFormatEtc { Format = Text, Data = ByteString.CopyFrom(Encoding.Latin1.GetBytes("caf\u00e9\r\nx\0")), Local = true } };
         await phcls.ClipboardContentsChangedAsync(new Empty());
         Assert.Equal("caf?\nx", Encoding.UTF8.GetString(viewer.Receive()));
+
+        // The viewer's clipboard ends with its connection.
+        viewer.Dispose();
+        Daemon.Until(() => phcls.RenderData(offered.Formats[0]).Data.IsEmpty, 10, "RenderData of the closed viewer's text to be empty");
     }
 
     [Fact]

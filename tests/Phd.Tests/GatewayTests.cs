@@ -96,7 +96,7 @@ public class GatewayTests
         int before = gw1.Lines.Count;
         await daemon.Client.ResendHostStatusToGatewaysAsync(new Empty());
         Daemon.Until(() => gw1.Lines.Count > before, 10, "a status line at the gateway");
-        Assert.StartsWith("STATUS ", gw1.Lines.Last());
+        Assert.StartsWith($"STATUS alice@{Environment.MachineName} ", gw1.Lines.Last());
         Assert.Empty(disabled.Lines);
         var last = daemon.Client.LastStatusReportingProgress(query);
         Assert.Equal((ReportFailed, $"127.0.0.1 0x{ConnectionRefused:X8}"), (last.EventCode, last.Info));

@@ -27,6 +27,10 @@ public class RemoteControlTests
         agent.Pha.WaitFor<ViewerJointMessage>("ViewerEnteredJoint");
         agent.Pha.WaitFor<UserNotificationMessage>("UserNotification", n => n.Text.StartsWith("Session opened by"));
 
+        // The session's protocol, station and the viewer's address are the root's session parameters.
+        var session = await daemon.Client.GetSessionParametersAsync(new SettingsContextClientMessage { Context = "Root" });
+        Assert.Equal(($"TCP:{daemon.ViewerPort}", $"alice@{Environment.MachineName}", viewer.Address), (session.Protocol, session.Station, session.Gateway));
+
         // Input framing: a message split over two writes, then two messages in one write.
         viewer.Send(Message(5, "hello").Take(6).ToArray());
         Thread.Sleep(200);
@@ -203,6 +207,8 @@ public class RemoteControlTests
         /// </summary>
         public byte[] Data(int after = 0) => Records.Skip(after).SkipWhile(r => r.Tag != 'D').TakeWhile(r => r.Tag != 'C')
             .Where(r => r.Tag == 'D').SelectMany(r => r.Payload).ToArray();
+
+        public string Address => "127.0.0.1:" + ((System.Net.IPEndPoint)client_.Client.LocalEndPoint).Port;
 
         public void Send(byte[] data) => stream_.Write(data);
 

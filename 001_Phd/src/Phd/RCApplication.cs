@@ -9,8 +9,11 @@ using System.IO;
 using Proxy.Mono.Transport.EvvorioNetClient;
 using Proxy.Mono.Transport.EvvorioNetClient.Asf;
 using Proxy.Mono.Common.Host;
-using Proxy.Mono.Utility; using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig; using EvvorioPlatformInfo = Proxy.Mono.Utility.EvvorioPlatformInfo;
-using Proxy.Mono.Host.PhSettings; using Proxy.Mono.Utility.EvvorioLog;
+using Proxy.Mono.Utility;
+using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig;
+using EvvorioPlatformInfo = Proxy.Mono.Utility.EvvorioPlatformInfo;
+using Proxy.Mono.Host.PhSettings;
+using Proxy.Mono.Utility.EvvorioLog;
 
 namespace Phd
 {

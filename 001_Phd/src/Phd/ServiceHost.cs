@@ -8,7 +8,9 @@ using System.Threading.Tasks;
 using System.Text;
 using System.Json;
 
-using Proxy.Mono.Utility; using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig; using EvvorioPlatformInfo = Proxy.Mono.Utility.EvvorioPlatformInfo;
+using Proxy.Mono.Utility;
+using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig;
+using EvvorioPlatformInfo = Proxy.Mono.Utility.EvvorioPlatformInfo;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Host.PhSettings;
