@@ -1,7 +1,12 @@
 // Stand-in for the host engine's transport client library (Proxy.Mono.Transport.EvvorioNetClient):
 // a remote-control client over the viewer's TCP socket in place of the gateway and viewer wire
-// protocol. The viewer's bytes are its input; the host's output is written as small tagged
-// records: one tag byte, a 4-byte big-endian length, then the payload.
+// protocol. Both ways the bytes are small tagged records: one tag byte, a 4-byte big-endian length,
+// then the payload. The viewer's D records carry its input; its other records are requests, their
+// payload ASCII words: Z pause time (flags textAttributes whitespaceAttributes pauseID text...),
+// R resume time (pauseID), A autocheckpoint (intervalMs outputBytes), Q screen parameters (override
+// imageQuality fgFreq bgFreq captureFreq bandwidthLimit), F FYI control id (a GUID or a number).
+// Any other record, or words that do not parse, is a wire-protocol failure.
+using System.Buffers.Binary;
 using System.IO.Pipelines;
 using System.Net.Sockets;
 using System.Text;
@@ -354,20 +359,79 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
 
         async Task ReadLoop()
         {
+            bool failed = false;
             try
             {
-                byte[] buffer = new byte[16384];
-                int read;
-                while ((read = await stream_.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                    await input_.Writer.WriteAsync(new ReadOnlyMemory<byte>(buffer, 0, read));
+                byte[] header = new byte[5];
+                while (await stream_.ReadAtLeastAsync(header, header.Length, false) == header.Length)
+                {
+                    byte[] payload = new byte[BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(1))];
+                    await stream_.ReadExactlyAsync(payload);
+                    if (header[0] == (byte)RecordTag.Data)
+                    {
+                        await input_.Writer.WriteAsync(payload);
+                        continue;
+                    }
+                    Action request = ParseRequest((char)header[0], Encoding.ASCII.GetString(payload).Split(' '));
+                    if (request == null)
+                    {
+                        Proxy.Debug.Log.WriteError("ClientApplication: wire-protocol failure, record {0} \"{1}\"", (char)header[0], Encoding.ASCII.GetString(payload));
+                        failed = true;
+                        break;
+                    }
+                    request();
+                }
             }
             catch (Exception)
             {
             }
+            // The input ends first, so that a session stopped by the failure can join its reader.
             await input_.Writer.CompleteAsync();
             ActiveUsers.Instance.Remove(user_);
             ViewerLeftJoint?.Invoke(this, new WireProtocolViewerLeftJointArgs(viewer_));
+            if (failed)
+                GeneralFailureError?.Invoke(this, new ErrorEventArgs());
             Disconnected?.Invoke(this, new DisconnectedEventArgs());
+        }
+
+        /// <summary>
+        /// The request a viewer's record makes, parsed from its words and raised when called; null
+        /// when the tag is unknown or the words do not parse.
+        /// </summary>
+        Action ParseRequest(char tag, string[] words)
+        {
+            try
+            {
+                switch (tag)
+                {
+                    case 'Z':
+                        var pause = new WireProtocolPauseTime(int.Parse(words[0]), byte.Parse(words[1]), byte.Parse(words[2]), long.Parse(words[3]), string.Join(" ", words.Skip(4)));
+                        return () => RequestPauseTime?.Invoke(this, pause);
+                    case 'R':
+                        var resume = new WireProtocolResumeTime(long.Parse(words[0]));
+                        return () => RequestResumeTime?.Invoke(this, resume);
+                    case 'A':
+                        var autocheckpoint = new WireProtocolRequestAutocheckpoint(uint.Parse(words[0]), ulong.Parse(words[1]));
+                        return () => RequestAutocheckpoint?.Invoke(this, autocheckpoint);
+                    case 'Q':
+                        var screen = new WireProtocolScreenParameters { OverrideHostSettings = int.Parse(words[0]) != 0, ImageQuality = int.Parse(words[1]),
+                            FgFreq = int.Parse(words[2]), BgFreq = int.Parse(words[3]), CaptureFreq = int.Parse(words[4]), BandwidthLimit = int.Parse(words[5]) };
+                        return () =>
+                        {
+                            OverridenScreenParams = screen;
+                            RequestScreenParameters?.Invoke(this, screen);
+                        };
+                    case 'F':
+                        var controlId = new WireProtocolFyiControlIdEventArgs { IsGuid = Guid.TryParse(words[0], out Guid guid), ControlIdGuid = guid };
+                        if (!controlId.IsGuid)
+                            controlId.ControlId = long.Parse(words[0]);
+                        return () => FyiMedControlId?.Invoke(this, controlId);
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException)
+            {
+            }
+            return null;
         }
 
         public void Close(bool flag)

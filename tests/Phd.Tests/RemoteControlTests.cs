@@ -31,7 +31,7 @@ public class RemoteControlTests
         var session = await daemon.Client.GetSessionParametersAsync(new SettingsContextClientMessage { Context = "Root" });
         Assert.Equal(($"TCP:{daemon.ViewerPort}", $"alice@{Environment.MachineName}", viewer.Address), (session.Protocol, session.Station, session.Gateway));
 
-        // Input framing: a message split over two writes, then two messages in one write.
+        // Input framing: a message split over two records, then two messages in one record.
         viewer.Send(Message(5, "hello").Take(6).ToArray());
         Thread.Sleep(200);
         viewer.Send(Encoding.ASCII.GetBytes("lo"));
@@ -136,6 +136,49 @@ public class RemoteControlTests
         agent.Pha.WaitFor<ClientApplicationDisconnectedMessage>("ClientApplicationDisconnected");
     }
 
+    [Fact]
+    public async Task PauseShowsItsTextUntilItsOwnResumeBringsTheScreenBack()
+    {
+        using var daemon = new Daemon().Started();
+        var phs = new ScreenPhs(Screen(3000));
+        await using var agent = await TestAgent.Start(daemon, "alice", phs: phs);
+        using var viewer = new Viewer(daemon.ViewerPort);
+        viewer.WaitFor('C');
+
+        viewer.Send('Z', "1 31 31 7 Lunch break");
+        Daemon.Until(() => viewer.Records.Count(r => r.Tag == 'C') == 2, 15, "the text screen");
+        int paused = viewer.Index('X');
+        Assert.Contains("Lunch break", Encoding.ASCII.GetString(viewer.Data(after: paused)));
+
+        // Only the resume of the pause's own ID ends it; the time paused is told with the screen.
+        viewer.Send('R', "99");
+        Thread.Sleep(1500);
+        Assert.Equal(2, viewer.Records.Count(r => r.Tag == 'C'));
+        viewer.Send('R', "7");
+        Daemon.Until(() => viewer.Records.Count(r => r.Tag == 'C') == 3, 15, "the screen again");
+        int resumed = viewer.Records.FindLastIndex(r => r.Tag == 'X');
+        Assert.Equal(phs.Screen, viewer.Data(after: resumed));
+        Assert.Contains(viewer.Records.Skip(resumed), r => r.Tag == 'Z');
+    }
+
+    [Fact]
+    public async Task ControlIdReachesTheAgentAndAMalformedRecordEndsTheSession()
+    {
+        using var daemon = new Daemon().Started();
+        var phs = new ScreenPhs(Screen(100));
+        await using var agent = await TestAgent.Start(daemon, "alice", phs: phs);
+        using var viewer = new Viewer(daemon.ViewerPort);
+        viewer.WaitFor('C');
+
+        var id = Guid.NewGuid();
+        viewer.Send('F', id.ToString());
+        agent.Pha.WaitFor<FyiMedControlIdMessage>("FyiMedControlId", m => m.IsGuid && new Guid(m.ControlIdGuid.ToByteArray()) == id);
+        viewer.Send('?', "");
+        viewer.WaitForEnd();
+        agent.Pha.WaitFor<ClientApplicationDisconnectedMessage>("ClientApplicationDisconnected");
+        Daemon.Until(() => phs.Stopped, 10, "StopDisplayCapture");
+    }
+
     static byte[] Screen(int size)
     {
         byte[] screen = new byte[size];
@@ -154,7 +197,7 @@ public class RemoteControlTests
     }
 
     /// <summary>
-    /// A viewer over the socket: opens remote control and collects the host's tagged records.
+    /// A viewer over the socket: opens remote control, sends tagged records and collects the host's.
     /// </summary>
     sealed class Viewer : IDisposable
     {
@@ -210,7 +253,20 @@ public class RemoteControlTests
 
         public string Address => "127.0.0.1:" + ((System.Net.IPEndPoint)client_.Client.LocalEndPoint).Port;
 
-        public void Send(byte[] data) => stream_.Write(data);
+        /// <summary>
+        /// Sends input as a D record.
+        /// </summary>
+        public void Send(byte[] data) => Send('D', data);
+
+        public void Send(char tag, string words) => Send(tag, Encoding.ASCII.GetBytes(words));
+
+        void Send(char tag, byte[] payload)
+        {
+            byte[] header = new byte[5];
+            header[0] = (byte)tag;
+            BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(1), payload.Length);
+            stream_.Write(header.Concat(payload).ToArray());
+        }
 
         public void Dispose() => client_.Dispose();
     }
