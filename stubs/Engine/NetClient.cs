@@ -372,10 +372,11 @@ namespace Proxy.Mono.Transport.EvvorioNetClient
                         await input_.Writer.WriteAsync(payload);
                         continue;
                     }
-                    Action request = ParseRequest((char)header[0], Encoding.ASCII.GetString(payload).Split(' '));
+                    string words = Encoding.ASCII.GetString(payload);
+                    Action request = ParseRequest((char)header[0], words.Split(' '));
                     if (request == null)
                     {
-                        Proxy.Debug.Log.WriteError("ClientApplication: wire-protocol failure, record {0} \"{1}\"", (char)header[0], Encoding.ASCII.GetString(payload));
+                        Proxy.Debug.Log.WriteError("ClientApplication: wire-protocol failure, record {0} \"{1}\"", (char)header[0], words);
                         failed = true;
                         break;
                     }

@@ -90,11 +90,12 @@ namespace Proxy.Mono.Host.PhServer
                         // This server is the root settings' listener, so its sessions run in the
                         // root context (root agents are registered with context "Root").
                         Status.Instance.ConnectedContext = "Root";
+                        var client = new ClientApplication(socket, stream);
                         // The session's parameters, read back by GetSessionParameters.
                         EvvorioConfig.Global.Handler.SetValue("ProxySharedMemoryBlock_protocol", new ProtocolAndPort("TCP", ((IPEndPoint)socket.LocalEndPoint).Port).ToString());
                         EvvorioConfig.Global.Handler.SetValue("ProxySharedMemoryBlock_station", ServerMgr.Instance.NetworkName.ToString());
-                        EvvorioConfig.Global.Handler.SetValue("ProxySharedMemoryBlock_gateway", socket.RemoteEndPoint?.ToString() ?? "");
-                        RemoteControlClientConnected?.Invoke(this, new ClientApplication(socket, stream));
+                        EvvorioConfig.Global.Handler.SetValue("ProxySharedMemoryBlock_gateway", client.CurrentConnection.Peer.DisplayName);
+                        RemoteControlClientConnected?.Invoke(this, client);
                         break;
                     case 2:
                         ClipboardMessageServerManager.Instance.Serve(stream);

@@ -217,6 +217,7 @@ namespace Proxy.Mono.Host.PhSettings
                     ServerMgr.Instance.NetworkName.SetTemplate(value);
             }
         }
+
         public bool RequirePermissionToConnect { get; set; }
         public string CurrentProfileKey { get; set; } = "0";
         public GatewayConfigList GatewayConfigs { get; } = new GatewayConfigList();
