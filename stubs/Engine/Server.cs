@@ -11,6 +11,7 @@ using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Transport.EvvorioNetClient;
 using Proxy.Mono.Utility.EvvorioPlatformInfo;
 using EvvorioConfig = Proxy.Mono.Utility.EvvorioConfig;
+using EvvorioPlatformInfo = Proxy.Mono.Utility.EvvorioPlatformInfo;
 
 namespace Proxy.Mono.Host.PhServer
 {
@@ -42,6 +43,8 @@ namespace Proxy.Mono.Host.PhServer
 
         public void Start()
         {
+            // The reported station name's macros are filled as the server starts, as the engine does.
+            InitializeMacroSubstitutionMappings(ServerMgr.Instance.NetworkName, EvvorioPlatformInfo.Global.Handler, Settings.Instance, Status.Instance);
             ProtocolDescriptor tcp = Settings.Instance.Protocols.ByName("TCP");
             if (tcp == null || !tcp.IsEnabled)
             {

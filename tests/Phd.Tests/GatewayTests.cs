@@ -88,6 +88,12 @@ public class GatewayTests
             $"{{\"key\":\"gw2\",\"stationSpecifier\":\"127.0.0.1\",\"protocol\":\"TCP:{disabled.Port}\",\"enabled\":false}}," +
             $"{{\"key\":\"gw3\",\"stationSpecifier\":\"127.0.0.1\",\"protocol\":\"TCP:{closed}\",\"enabled\":true}}]}}";
         using var daemon = new Daemon(settings).Started();
+
+        // Before any agent, the station name's macros are already filled.
+        await daemon.Client.ResendHostStatusToGatewaysAsync(new Empty());
+        Daemon.Until(() => gw1.Lines.Count > 0, 10, "a status line with no agent");
+        Assert.Equal($"STATUS Not-Logged-In@{Environment.MachineName} Idle Not-Logged-In", gw1.Lines.Single());
+
         await using var agent = await TestAgent.Start(daemon);
         var query = new SettingsContextClientMessage { Context = "", Socket = agent.Socket };
 
@@ -96,7 +102,7 @@ public class GatewayTests
         int before = gw1.Lines.Count;
         await daemon.Client.ResendHostStatusToGatewaysAsync(new Empty());
         Daemon.Until(() => gw1.Lines.Count > before, 10, "a status line at the gateway");
-        Assert.StartsWith($"STATUS alice@{Environment.MachineName} ", gw1.Lines.Last());
+        Assert.All(gw1.Lines.Skip(1), line => Assert.StartsWith($"STATUS alice@{Environment.MachineName} ", line));
         Assert.Empty(disabled.Lines);
         var last = daemon.Client.LastStatusReportingProgress(query);
         Assert.Equal((ReportFailed, $"127.0.0.1 0x{ConnectionRefused:X8}"), (last.EventCode, last.Info));
