@@ -179,6 +179,38 @@ public class RemoteControlTests
         Daemon.Until(() => phs.Stopped, 10, "StopDisplayCapture");
     }
 
+    [Fact]
+    public async Task ACaptureThatFailsToBeginOrRestartEndsWithItsSessionAndLeavesNoAgentCapturing()
+    {
+        using var daemon = new Daemon().Started();
+        var broken = new ScreenPhs(Screen(100)) { Fails = true };
+        await using (var agent = await TestAgent.Start(daemon, "alice", phs: broken))
+        {
+            // The session waits for a working capture, yet closing the viewer still ends it at once.
+            using (var viewer = new Viewer(daemon.ViewerPort))
+                Daemon.Until(() => broken.Begun, 10, "BeginDisplayCapture");
+            agent.Pha.WaitFor<ClientApplicationDisconnectedMessage>("ClientApplicationDisconnected");
+            Daemon.Until(() => broken.Stopped, 10, "StopDisplayCapture");
+            await daemon.Client.UnregisterAgentAsync(agent.Registration);
+        }
+
+        // A failed restart on a new active agent ends the capture once the old agent's read ends; a
+        // later agent is not made to capture for it.
+        await using var bob = await TestAgent.Start(daemon, "bob", phs: new ScreenPhs(Screen(100)));
+        using var second = new Viewer(daemon.ViewerPort);
+        second.WaitFor('C');
+        var failing = new ScreenPhs(Screen(100)) { Fails = true };
+        await using var carol = await TestAgent.Start(daemon, "carol", phs: failing);
+        Assert.True(failing.Begun);
+        await daemon.Client.UnregisterAgentAsync(bob.Registration);
+        Daemon.Until(() => failing.Stopped, 10, "StopDisplayCapture of the failed restart");
+        var late = new ScreenPhs(Screen(100));
+        await using var dave = await TestAgent.Start(daemon, "dave", phs: late);
+        Assert.False(late.Begun);
+        second.Dispose();
+        dave.Pha.WaitFor<ClientApplicationDisconnectedMessage>("ClientApplicationDisconnected");
+    }
+
     static byte[] Screen(int size)
     {
         byte[] screen = new byte[size];
@@ -288,6 +320,8 @@ public class RemoteControlTests
         public byte[] Screen { get; }
         public System.Collections.Concurrent.ConcurrentQueue<byte[]> Input { get; } = new();
         public bool Stopped { get; private set; }
+        public bool Fails { get; init; }
+        public bool Begun { get; private set; }
 
         public override Task<Empty> OnConstruction(PhsServiceConstructMessage request, ServerCallContext context) => Task.FromResult(new Empty());
         public override Task<gRPCActualProtocol> ActualProtocol(Empty request, ServerCallContext context) => Task.FromResult(new gRPCActualProtocol { Protocol = 2 });
@@ -296,6 +330,9 @@ public class RemoteControlTests
 
         public override Task<HResult> BeginDisplayCapture(BeginDisplayCaptureMessage request, ServerCallContext context)
         {
+            Begun = true;
+            if (Fails)
+                return Task.FromResult(new HResult { Scode = unchecked((int)0x80004005) });
             refreshed_.Release();
             return Task.FromResult(new HResult());
         }

@@ -186,11 +186,11 @@ namespace Phd
             if (needToWaitDataThread)
             {
                 // A STARTED thread may still be moving to DATAFLOW, so wait up to 10 s. If it
-                // never reaches DATAFLOW, Stop returns true here.
+                // never reaches DATAFLOW, it has stopped or is stopping, and the wait below ends
+                // once it has.
                 if (!WaitForDataflowToStart(wait_for_data_flow_to_start_ms))
                 {
                     Log.WriteInfo(EvvorioLog.TRANSPORT, "Stop Data thread already stopped.");
-                    return true;
                 }
 
                 // Wakes the streaming pass. With stopCalled already set, the loop throws

@@ -152,11 +152,11 @@ namespace Phd
 		{
 			lock (thisLock)
 			{
-				// Until the thread has built a profile there is nothing to restart with; the
-				// signal still wakes the thread so it can re-check requestStop.
-				if (state == State.INIT || profile == null)
+				// Until the thread has built a profile, or once it has stopped, there is nothing to
+				// restart with; the signal still wakes the thread so it can re-check requestStop.
+				if (state == State.INIT || state == State.STOPPED || profile == null)
 				{
-					Log.WriteError($"RCScreenData.OnActiveAgentChanged can't restart from state {state} and profile {((profile != null) ? profile.Profile.Description : "null")}");
+					Log.WriteError($"RCScreenData.OnActiveAgentChanged can't restart from state {state} and profile {((profile != null) ? profile.Profile?.Description : "null")}");
 					dataThreadRequest.Set();
 					return;
 				}
@@ -214,13 +214,9 @@ namespace Phd
 		{
 			Log.WriteInfo(EvvorioLog.Stdout, $"Stop Called");
 
-			// Stop waits until the thread reports DATAFLOW or STOPPED; if capture never started,
-			// state stays STARTED and this loop does not return.
-			if (!WaitForDataflowToStart())
-			{
-				Log.WriteError(EvvorioLog.Stdout, $"Stop Data-flow is not started. Exiting.");
-				return RCApplication.DataStreamingResult.ERROR;
-			}
+			// Stop waits until the thread has tried to begin capture. A thread still waiting for
+			// an agent in STARTED is stopped like one in DATAFLOW.
+			dataThreadStarted.WaitOne(wait_capturing_to_stop_ms);
 
 			lock(thisLock)
 			{
@@ -230,6 +226,13 @@ namespace Phd
 					clientApp.RequestScreenParameters -= OnRequestScreenParameters;
 					UserAgentManager.Instance.ActiveAgentChanged -= OnActiveAgentChanged;
 					needToUnsubscribe = false;
+				}
+
+				// The handlers go even when the thread has already stopped.
+				if (state == State.STOPPED)
+				{
+					Log.WriteError(EvvorioLog.Stdout, $"Stop Data-flow is not started. Exiting.");
+					return RCApplication.DataStreamingResult.ERROR;
 				}
 
 				Log.WriteInfo(EvvorioLog.Stdout, $"Stop setting requestStop and signaling ThreadProc");
