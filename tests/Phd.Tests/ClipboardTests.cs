@@ -84,6 +84,8 @@ public class ClipboardTests
         File.WriteAllText(first, "first file");
         File.WriteAllText(second, "second file");
 
+        // The agent reads at most 4 bytes at a time; only the bytes read are streamed.
+        cla.ReadLimit = 4;
         cla.Clipboard = new[] { FileFormat(first, 0), FileFormat(Path.Combine(daemon.Home, "missing.txt"), 1), FileFormat(second, 2) };
         await new PhClsService.PhClsServiceClient(daemon.Channel).ClipboardContentsChangedAsync(new Empty());
         Assert.Equal("first file", Encoding.UTF8.GetString(viewer.Receive()));
@@ -189,6 +191,7 @@ public class ClipboardAgent : PhClaService.PhClaServiceBase
 
     public ConcurrentQueue<(string Call, IMessage Message)> Calls { get; } = new();
     public gRPCFormatEtc[] Clipboard { get; set; } = Array.Empty<gRPCFormatEtc>();
+    public uint ReadLimit { get; set; } = uint.MaxValue;
 
     public IEnumerable<T> Received<T>(string call) where T : IMessage => Calls.Where(c => c.Call == call).Select(c => (T)c.Message);
 
@@ -239,7 +242,7 @@ public class ClipboardAgent : PhClaService.PhClaServiceBase
     public override async Task<FileDataMessage> ReadFromFileStream(FileStreamReadMessage request, ServerCallContext context)
     {
         Calls.Enqueue(("ReadFromFileStream", request));
-        byte[] buffer = new byte[request.BufferSize];
+        byte[] buffer = new byte[Math.Min(request.BufferSize, ReadLimit)];
         int read = await streams_[request.Stream.Id].ReadAsync(buffer);
         return new FileDataMessage { Size = read, Data = ByteString.CopyFrom(buffer, 0, read) };
     }

@@ -58,7 +58,7 @@ namespace Phd
             {
                 Log.WriteInfo(0x80000000ul, "ClipboardServicesForPhd received change notifcation from agent");
 
-                ContentsChanged();
+                ContentsChanged?.Invoke();
             }
         }
 

@@ -200,7 +200,7 @@ namespace Phd
             return stream;
         }
 
-        public async Task<int> ReadFromFileStream(gRPCFileStream stream, byte[] buffer, int bytesToRead)
+        public async Task<int> ReadFromFileStream(gRPCFileStream stream, byte[] buffer, int offset, int bytesToRead)
         {
             Log.WriteInfo("PhClsHostedService.ReadFromFileStream({0})", stream.Id);
 
@@ -229,9 +229,9 @@ namespace Phd
                 // The count reported to the caller comes from the Size field, not from the length
                 // of Data.
                 bytesRead = (int) result.Size;
-                // Copies all of Data to the start of buffer. If buffer is shorter than Data this
-                // throws, and the caller gets -1.
-                result.Data.CopyTo(buffer, 0);
+                // Copies all of Data to buffer at offset. If the rest of buffer is shorter than
+                // Data this throws, and the caller gets -1.
+                result.Data.CopyTo(buffer, offset);
                 
             }
             catch (Exception e)

@@ -59,17 +59,18 @@ namespace Phd
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            int nResult = -1;
+            int nResult = 0;
             using (SimpleLock lck = new SimpleLock(ref _crit, true))
             {
                 if (_gRPCFileStream != null)
                 {
-                    nResult = _services.phcls.ReadFromFileStream(_gRPCFileStream, buffer, count).Result;
+                    nResult = _services.phcls.ReadFromFileStream(_gRPCFileStream, buffer, offset, count).Result;
                     if (nResult < 0)
                     {
                         Proxy.Debug.Log.WriteInfo(2147483648, "ProxyFileStream[{0}]: Read of stream id {1} returned error", this, _gRPCFileStream?.Id);
                         _services.phcls.CloseFileStream(_gRPCFileStream);
                         _gRPCFileStream = null;
+                        throw new IOException("Read from the agent's file stream failed");
                     }
                 }
             }

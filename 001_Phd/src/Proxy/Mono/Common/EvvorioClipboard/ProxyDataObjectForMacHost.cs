@@ -40,6 +40,9 @@ namespace Proxy.Mono.Common.EvvorioClipboard
 			if (disposed)
 				return;
 
+			if (disposing)
+				fileStream_?.Dispose();
+
 			foreach (FormatEtc fmtetc in formats_)
 			{
 				if (fmtetc.format_ == 49157 && !fmtetc.local_)
@@ -77,11 +80,11 @@ namespace Proxy.Mono.Common.EvvorioClipboard
 			System.IO.Stream outputStream = null;
 			try
 			{
-				outputStream = System.IO.File.OpenWrite(filename);
+				outputStream = System.IO.File.Create(filename);
 			}
 			catch (Exception e)
 			{
-				Log.WriteError(0x80000000ul, "GetWriteStreamForFile: OpenWrite({0}) threw exception {1}", filename, e);
+				Log.WriteError(0x80000000ul, "GetWriteStreamForFile: Create({0}) threw exception {1}", filename, e);
 			}
 
 			return outputStream;
@@ -236,6 +239,8 @@ namespace Proxy.Mono.Common.EvvorioClipboard
 				return 49154u;
 			else if (formatName == "Rich Text Format")
 				return 49153u;
+			else if (formatName == "Csv")
+				return 49155u;
 			else if (formatName == "FileGroupDescriptorW")
 				return 49156u;
 			else if (formatName == "FileContents")
@@ -301,8 +306,8 @@ namespace Proxy.Mono.Common.EvvorioClipboard
 		}
 
 		/// <summary>
-		/// Returns null when no stream is open or a read throws. Read errors are logged, not
-		/// rethrown.
+		/// Returns null when no stream is open, at the end of the file, or when a read throws. A
+		/// short read returns only the bytes read. Read errors are logged, not rethrown.
 		/// </summary>
 		public override byte[] EnumNextData(int n)
 		{
@@ -314,9 +319,10 @@ namespace Proxy.Mono.Common.EvvorioClipboard
 			try
 			{
 				byte[] moreData = new byte[n];
-				if (fileStream_.Read(moreData, 0, n) >= 0)
+				int read = fileStream_.Read(moreData, 0, n);
+				if (read > 0)
 				{
-					data = moreData;
+					data = moreData.Take(read).ToArray();
 				}
 			}
 			catch (Exception e)
