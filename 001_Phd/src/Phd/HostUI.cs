@@ -95,9 +95,8 @@ namespace Phd {
         try {
           var client = new PhaService.PhaServiceClient(agent.Channel);
           var sharing = Sharing;
-          // Unlike NewAgentStatusUpdate, this comparison is case-sensitive. An agent whose context
-          // differs from ConnectedContext only in case is told NotSharing here.
-          if (sharing == HostSharingState.Sharing && context != "" && context != agent.Context) {
+          // As in NewAgentStatusUpdate, the match ignores case.
+          if (sharing == HostSharingState.Sharing && context != "" && !context.EqualsNoCase(agent.Context)) {
             sharing = HostSharingState.NotSharing;
           }
           Log.WriteInfo("HostUI.StatusUpdate calling out to Agent for {0} at {1}", agent.User, agent.Socket);
@@ -203,10 +202,10 @@ namespace Phd {
       Log.WriteInfo("HostUI.NewAgentViewerEnteredJoint: {0}, checking agent for {1} at {2}", Viewer.DisplayName, Agent.User, Agent.Socket);
       try {
         string context = PhSettings.Status.Instance.ConnectedContext;
-        // This check is case-sensitive, and it skips the call only when a non-empty connected
-        // context differs from the agent's context. The early return is inside the try, so nothing
-        // is logged as an error.
-        if (context != "" && context != Agent.Context) {
+        // This check ignores case, and it skips the call only when a non-empty connected context
+        // differs from the agent's context. The early return is inside the try, so nothing is
+        // logged as an error.
+        if (context != "" && !context.EqualsNoCase(Agent.Context)) {
           Log.WriteInfo("HostUI.NewAgentViewerEnteredJoint: Agent at {0} is not in current sharing context", Agent.Socket);
           return;
         }
@@ -401,13 +400,12 @@ namespace Phd {
 
       try {
         Log.WriteInfo("HostUI.RequestPermissionToConnectEx calling out to agent for {0} at {1} in context {2}", agent.User, agent.Socket, agent.Context);
-        // No deadline is passed, so this call can block until the channel itself gives up.
         new PhaService.PhaServiceClient(agent.Channel).RequestPermissionToConnect(new PermissionToConnectMessage() {
           Application = Application,
           Gateway = Gateway,
           Permission = Permission,
           Timeoutsecs = TimeoutSecs
-        });
+        }, deadline: DateTime.UtcNow.AddSeconds(10));
       } catch (Exception ex) {
         Log.WriteError("HostUI.RequestPermissionToConnectEx caught exception {0}", ex.Message);
         return false;

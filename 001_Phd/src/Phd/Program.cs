@@ -203,7 +203,8 @@ namespace Phd
                     ProcessStartInfo chmodInfo = new ProcessStartInfo("chmod");
                     chmodInfo.ArgumentList.Add("g=rwx,o=rwx");
                     chmodInfo.ArgumentList.Add(logPath);
-                    Process.Start(chmodInfo);
+                    using (Process chmod = Process.Start(chmodInfo))
+                        chmod.WaitForExit();
 
                     // create linux file logger in the logs directory
                     LinuxFileLogger.Setup(logPath, LogBaseName, LogManager.LogLevel);

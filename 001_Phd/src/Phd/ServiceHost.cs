@@ -255,12 +255,9 @@ namespace Phd
 
             await _host.Initialize();
 
-            // If Initialize already started the host, it is stopped here rather than started a
-            // second time.
+            // If Initialize already started the host, it is not started a second time.
             if (!running)
                 _host.Start();
-            else
-                _host.Stop();
 
 
             // Subscriptions come last, so no settings or agent events reach handlers before _host
@@ -345,18 +342,20 @@ namespace Phd
         }
 
         /// <summary>
-        /// Stopping runs on a worker task and its exceptions are swallowed. Dispose and the null
-        /// assignment run right away, without waiting for that stop to finish.
+        /// Stopping runs on a worker task, on the host as it was when Close was called, and its
+        /// exceptions are swallowed. Dispose and the null assignment run right away, without
+        /// waiting for that stop to finish.
         /// </summary>
         public void Close()
         {
             Proxy.Debug.Log.WriteInfo("Phd.ServiceHost.Close() about to call Program._mshost.StopAsync()");
             closing = true;
 
+            var mshost = Program._mshost;
             Task.Run(async () => {
                 try
                 {
-                    await Program._mshost.StopAsync();
+                    await mshost.StopAsync();
                 }
                 catch (Exception)
                 {

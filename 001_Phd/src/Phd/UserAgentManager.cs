@@ -144,7 +144,7 @@ namespace Phd
                 if (ActiveAgentChanged != null)
                 {
                     Proxy.Debug.Log.WriteInfo("UserAgentManager.SetActiveAgent: firing ActiveAgentChanged for {0} at Socket {1}", a.User, a.Socket);
-                    ActiveAgentChanged(this, new ActiveAgentChangedEventArgs(a));
+                    ActiveAgentChanged?.Invoke(this, new ActiveAgentChangedEventArgs(a));
                 }
                 return true;
             }
@@ -210,7 +210,7 @@ namespace Phd
             if (IsActive && ActiveAgentChanged != null)
             {
                 Proxy.Debug.Log.WriteInfo("UserAgentManager.RegisterAgent: firing ActiveAgentChanged uar={0}", uar?.Socket ?? "null");
-                ActiveAgentChanged(this, new ActiveAgentChangedEventArgs(uar));
+                ActiveAgentChanged?.Invoke(this, new ActiveAgentChangedEventArgs(uar));
             }
             return uar;
         }
@@ -249,7 +249,7 @@ namespace Phd
             if (wasActive && ActiveAgentChanged != null)
             {
                 Proxy.Debug.Log.WriteInfo($"UserAgentManager.UnregisterAgent: firing ActiveAgentChanged, next={newActiveAgent?.Socket ?? "null"}");
-                ActiveAgentChanged(this, new ActiveAgentChangedEventArgs(newActiveAgent));
+                ActiveAgentChanged?.Invoke(this, new ActiveAgentChangedEventArgs(newActiveAgent));
             }
             return ret;
         }

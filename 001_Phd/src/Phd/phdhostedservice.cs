@@ -138,6 +138,7 @@ namespace Phd
                 if (agent == null)
                 {
                     Debug.Log.WriteInfo("Phd.RegisterAgent: Socket:{0} failed!", Socket);
+                    ch.Dispose();
                     return new HResult { Scode = unchecked((int)0xC004C025) };
                 }
 
@@ -175,9 +176,9 @@ namespace Phd
                 //    starting to process user events; otherwise, HostApplication->StartSharingBegin()
                 //    can be invoked by client messages like StatusReporting, etc., which use the user
                 //    agent's gateway configs.
-                UpdateContexts(agent);
+                await UpdateContexts(agent);
 
-                UpdateUsers(agent);
+                await UpdateUsers(agent);
 
                 // This is only ever true on the initial login of a windows user... after this, the
                 //    phasrvr knows the user has joined the main window session and will reject
@@ -986,7 +987,7 @@ namespace Phd
                     }
                     catch (Exception ex)
                     {
-                        Debug.Log.WriteError("OnTestGatewayConnectionReport caught exception", ex.Message);
+                        Debug.Log.WriteError("OnTestGatewayConnectionReport caught exception {0}", ex.Message);
                     }
                 }
             }
@@ -1030,10 +1031,13 @@ namespace Phd
             // So we have to do this for now to get it back out.......
             ProtocolAndPort pa = new ProtocolAndPort(request.Protocol);
 
-            testClient = new Proxy.Mono.Host.PhServer.TestStatusReportingClient(
-                pa.Protocol, pa.Port, request.Gateway, null, null);
-            testClient.TestGatewayConnectionReport += OnTestGatewayConnectionReportOneShot;
-            testClient.TestGatewayConnection(null);
+            lock (this)
+            {
+                testClient = new Proxy.Mono.Host.PhServer.TestStatusReportingClient(
+                    pa.Protocol, pa.Port, request.Gateway, null, null);
+                testClient.TestGatewayConnectionReport += OnTestGatewayConnectionReportOneShot;
+                testClient.TestGatewayConnection(null);
+            }
 
             return tcsGatewayTestComplete.Task;
         }
@@ -1074,7 +1078,7 @@ namespace Phd
                     }
                     catch (Exception ex)
                     {
-                        Debug.Log.WriteError("OnTestGatewayConnectionReport caught exception", ex.Message);
+                        Debug.Log.WriteError("OnTestGatewayConnectionReport caught exception {0}", ex.Message);
                         TestGatewayMessage msg = new TestGatewayMessage
                         {
                             Protocol = "",
