@@ -104,7 +104,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             [DllImport("libc", SetLastError = true)]
             public static extern int read(int fd, byte[] buf, int count); // Buffer parameter
             [DllImport("libc", SetLastError = true)]
-            public static extern int write(int fd, byte[] buf, int count, int offset);
+            public static extern int write(int fd, ref byte buf, int count);
 
             [DllImport("libc", SetLastError = true)]
             public static extern int poll(ref PollFd fds, uint nfds, int timeout);
@@ -228,7 +228,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
                     int totalWritten = 0;
                     while (totalWritten < bytesRead)
                     {
-                        int written = LibC.write(fd, buffer, bytesRead - totalWritten, totalWritten);
+                        int written = LibC.write(fd, ref buffer[totalWritten], bytesRead - totalWritten);
                         if (written < 0)
                         {
                             var error = Marshal.GetLastPInvokeError();
