@@ -85,42 +85,47 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             // Setup master PTY
             if (grantpt(masterFd) != 0)
             {
+                int error = GetErrno();
                 close(masterFd);
                 masterFd = -1;
-                return GetErrno();
+                return error;
             }
 
             if (unlockpt(masterFd) != 0)
             {
+                int error = GetErrno();
                 close(masterFd);
                 masterFd = -1;
-                return GetErrno();
+                return error;
             }
 
             // Get slave name     
             slaveName = GetSlavePtyName(masterFd);
             if (slaveName == null)
             {
+                int error = GetErrno();
                 close(masterFd);
                 masterFd = -1;
-                return GetErrno();
+                return error;
             }
 
             if (uid != 0 || gid != 0)
             {
                 if (chown(slaveName, uid, gid) != 0)
                 {
+                    int error = GetErrno();
                     close(masterFd);
                     masterFd = -1;
-                    return GetErrno();
+                    return error;
                 }
                 // Set permissions rw-rw---- (0660)
                 uint mode = S_IRUSR | S_IWUSR | S_IRGRP | S_IWGRP;
                 if (chmod(slaveName, mode) != 0)
                 {
+                    int error = GetErrno();
                     close(masterFd);
                     masterFd = -1;
-                    return GetErrno();
+                    return error;
                 }
             }
 
@@ -128,9 +133,10 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             slaveFd = open(slaveName, O_RDWR | O_NOCTTY);
             if (slaveFd == -1)
             {
+                int error = GetErrno();
                 close(masterFd);
                 masterFd = -1;
-                return GetErrno();
+                return error;
             }
 
             SetPtySize(masterFd, rows, cols);
