@@ -133,9 +133,10 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
 
             // Use pam_end with the correct status code
             int pamEndResult = pam_end(pamh, result);
+            GC.KeepAlive(conv.conv);
 
             if (result != PAM_SUCCESS)
-                throw new Exception($"pam_authenticate returned error code {result} - {GetPamErrorString(pamh, result)}");
+                throw new Exception($"pam_authenticate returned error code {result} - {GetPamErrorString(IntPtr.Zero, result)}");
 
             return true;
         }
