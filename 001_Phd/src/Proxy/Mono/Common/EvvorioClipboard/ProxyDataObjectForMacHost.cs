@@ -322,7 +322,8 @@ namespace Proxy.Mono.Common.EvvorioClipboard
 				int read = fileStream_.Read(moreData, 0, n);
 				if (read > 0)
 				{
-					data = moreData.Take(read).ToArray();
+					Array.Resize(ref moreData, read);
+					data = moreData;
 				}
 			}
 			catch (Exception e)
