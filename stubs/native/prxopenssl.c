@@ -2,7 +2,7 @@
  * prxopenssl.c - Diffie-Hellman helper library (libprxopenssl.so).
  *
  * A stand-in written for this project. It implements the four functions that
- * 001_Phd/src/Phd/DiffieHellmanEvvorio.cs imports with
+ * Phd/src/Phd/DiffieHellmanEvvorio.cs imports with
  * [DllImport("libprxopenssl")], on top of OpenSSL 3's DH API.
  *
  * Each DH exchange lives in a session kept in a table guarded by a mutex; the

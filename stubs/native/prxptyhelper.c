@@ -2,7 +2,8 @@
  * prxptyhelper.c - starts a command on a pseudo terminal as a given user.
  *
  * A stand-in written for this project. It is the program that
- * 002_ProxyMonoHostEvvorioTerminalFron/src/Linux/ProcessFactory.cs starts as
+ * Phd/src/Proxy/Mono/Host/EvvorioTerminalFrontendLib/Linux/ProcessFactory.cs
+ * starts as
  *
  *     prxptyhelper SLAVE_PTY_PATH UID GID COMMAND [ARGS...]
  *
