@@ -374,9 +374,7 @@ namespace Phd {
         } catch (Exception ex) {
           agent.Failures++;
           Log.WriteError("HostUI.ScreenIsAsleep caught exception");
-          // The raw flag value is passed where the other handlers use
-          // Logger.DebugFlags.DebugGrpcUI.
-          Log.WriteException(0x400000ul, ex);
+          Log.WriteException(Logger.DebugFlags.DebugGrpcUI, ex);
         }
         if (agent.Failures > 0) {
           UserAgentManager.Instance.UnregisterAgent(agent.Socket);

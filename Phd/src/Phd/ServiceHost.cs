@@ -304,7 +304,7 @@ namespace Phd
             // config by Key. Each context's own LastStatus and IsConnectionActive are logged
             // before and after, so any change shows in the log. Unmatched keys are logged as
             // errors and left unchanged.
-            if (ID == 95 || ID == 93)
+            if (ID == (int)SettingsID.GatewayConfigs || ID == (int)SettingsID.GatewayConfigInfo)
             {
                 GatewayConfig[] rootgateways = Settings.Instance.GatewayConfigs.CopyToArray();
                 foreach (SettingsContext ctx in SettingsContextManager.Instance.GetAllContexts())

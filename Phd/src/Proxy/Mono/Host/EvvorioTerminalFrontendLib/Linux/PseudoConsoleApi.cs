@@ -74,20 +74,20 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             uint uid = 0,
             uint gid = 0)
         {
-            masterFd = -1;
-            slaveFd = -1;
+            masterFd = INVALID_FD;
+            slaveFd = INVALID_FD;
             slaveName = null;
 
             // Create master PTY
             masterFd = posix_openpt(O_RDWR | O_NOCTTY);
-            if (masterFd == -1) return GetErrno();
+            if (masterFd == INVALID_FD) return GetErrno();
 
             // Setup master PTY
             if (grantpt(masterFd) != 0)
             {
                 int error = GetErrno();
                 close(masterFd);
-                masterFd = -1;
+                masterFd = INVALID_FD;
                 return error;
             }
 
@@ -95,7 +95,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             {
                 int error = GetErrno();
                 close(masterFd);
-                masterFd = -1;
+                masterFd = INVALID_FD;
                 return error;
             }
 
@@ -105,7 +105,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             {
                 int error = GetErrno();
                 close(masterFd);
-                masterFd = -1;
+                masterFd = INVALID_FD;
                 return error;
             }
 
@@ -115,7 +115,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
                 {
                     int error = GetErrno();
                     close(masterFd);
-                    masterFd = -1;
+                    masterFd = INVALID_FD;
                     return error;
                 }
                 // Set permissions rw-rw---- (0660)
@@ -124,18 +124,18 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
                 {
                     int error = GetErrno();
                     close(masterFd);
-                    masterFd = -1;
+                    masterFd = INVALID_FD;
                     return error;
                 }
             }
 
             // Open slave PTY
             slaveFd = open(slaveName, O_RDWR | O_NOCTTY);
-            if (slaveFd == -1)
+            if (slaveFd == INVALID_FD)
             {
                 int error = GetErrno();
                 close(masterFd);
-                masterFd = -1;
+                masterFd = INVALID_FD;
                 return error;
             }
 
