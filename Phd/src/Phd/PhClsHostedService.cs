@@ -49,8 +49,6 @@ namespace Phd
         {
             Log.WriteInfo($"PhClsHostedService.EnableContentsChangedEvents");
 
-            Empty request = new();
-
             // The agent is looked up afresh on each call, so calls follow a user switch. Each call
             // builds a new client over that agent's existing channel.
             UserAgentRecord record = UserAgentManager.Instance.GetActiveAgent();
@@ -286,7 +284,7 @@ namespace Phd
             
             // Always completes successfully, so a failed redraw is never reported back to the
             // agent as an RPC error.
-            return Task.FromResult<Empty>(new Empty());
+            return Task.FromResult(new Empty());
         }
 
         public async Task<gRPCFormatEtc> RenderData(gRPCFormatEtc gfmt)

@@ -28,8 +28,7 @@ namespace Phd
 
         protected override Proxy.Mono.Common.EvvorioClipboard.ProxyFileSystemInfo GetFileSystemInfo(string filename)
         {
-            object result = _clipboardServices.GetFileSystemInfo(filename).Result;
-            return result as Proxy.Mono.Common.EvvorioClipboard.ProxyFileSystemInfo;
+            return _clipboardServices.GetFileSystemInfo(filename).Result as Proxy.Mono.Common.EvvorioClipboard.ProxyFileSystemInfo;
         }
 
         protected override Stream GetReadStreamForFile(string filename)

@@ -546,7 +546,7 @@ namespace Phd
                 clientApp.SetWaitingForPermissionToConnect(true);
 
                 // Send a message to the gateway that we're waiting for a console response
-                clientApp.SendSysFyiShowMessage(0x40000001u, (ushort)0, String.Empty);
+                clientApp.SendSysFyiShowMessage(0x40000001u, 0, String.Empty);
             }
 
             // IHost.RequestPermissionToConnect will block until permission
@@ -1115,7 +1115,7 @@ namespace Phd
                                                 (ushort)ver.Revision};
 
             ushort osPlatformId = EvvorioPlatformInfo.Global.Handler.PlatformID;
-            clientApp.SendSysFyiVersionDetail((ushort)1, //Host OS details
+            clientApp.SendSysFyiVersionDetail(1, //Host OS details
                                                         osPlatformId,
                                                         verInfo);
         }

@@ -48,7 +48,7 @@ namespace Phd
 
 		private RCMacNativeCapturing capture = null;
 
-		private RCApplication.DataStreamingResult streamingRes = new RCApplication.DataStreamingResult();
+		private RCApplication.DataStreamingResult streamingRes = RCApplication.DataStreamingResult.NONE;
 		private InstanceLogger instanceLogger = null;
 
 		#region Public initialization and managing functions

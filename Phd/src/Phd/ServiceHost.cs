@@ -192,7 +192,7 @@ namespace Phd
             }
 
             checkingAgent = true;
-            bool ret = hostUI_.ScreenIsAsleep;
+            _ = hostUI_.ScreenIsAsleep;
             checkingAgent = false;
         }
 

@@ -132,7 +132,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
             _currentPassword = null;
 
             // Use pam_end with the correct status code
-            int pamEndResult = pam_end(pamh, result);
+            pam_end(pamh, result);
             GC.KeepAlive(conv.conv);
 
             if (result != PAM_SUCCESS)
