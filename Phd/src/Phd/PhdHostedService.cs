@@ -634,7 +634,7 @@ namespace Phd
 
             _serviceHost.Loading = true;
 
-            bool agentShouldExit = true;
+            bool agentMayContinue = true;
             try
             {
                 UserAgentRecord thisagent = UserAgentManager.Instance.GetAgentBySocket(msg.Socket);
@@ -682,7 +682,7 @@ namespace Phd
                             Debug.Log.WriteInfo("PhdHostedService.LoadSettingsContext {0} NOT marking agent for {1} at {2}, instance should exit",
                                 msg.Context, thisagent.User, thisagent.Socket);
                             // Cause this agent to close itself (this request might have already been in flight)
-                            agentShouldExit = false;
+                            agentMayContinue = false;
                         }
                         else
                         {
@@ -720,7 +720,7 @@ namespace Phd
                         Debug.Log.WriteInfo("PhdHostedService.LoadSettingsContext {0} NOT marking agent for {1} at {2}, existing context {3}",
                             msg.Context, thisagent.User, thisagent.Socket, thisagent.Context);
                         // Cause this agent to close itself (this request might have already been in flight)
-                        agentShouldExit = false;
+                        agentMayContinue = false;
                     }
                     else
                     {
@@ -737,7 +737,7 @@ namespace Phd
             }
 
             _serviceHost.Loading = false;
-            return Task.FromResult(new BoolValue { Value = agentShouldExit });
+            return Task.FromResult(new BoolValue { Value = agentMayContinue });
         }
         public Task<Empty> UnloadSettingsContext(SettingsContextClientMessage msg)
         {

@@ -134,11 +134,11 @@ namespace Phd
                     Proxy.Debug.Log.WriteError("Error failed to set active UserAgent at {0} : socket not registered", Socket);
                     return false;
                 }
-                UserAgentRecord? aa = GetActiveAgent();
-                if (aa != null)
+                UserAgentRecord? previousAgent = GetActiveAgent();
+                if (previousAgent != null)
                 {
-                    Proxy.Debug.Log.WriteInfo("UserAgentManager.SetActiveAgent: marking UserAgent for {0} at Socket {1} inactive", aa.User, aa.Socket);
-                    aa.IsActive = false;
+                    Proxy.Debug.Log.WriteInfo("UserAgentManager.SetActiveAgent: marking UserAgent for {0} at Socket {1} inactive", previousAgent.User, previousAgent.Socket);
+                    previousAgent.IsActive = false;
                 }
                 a.IsActive = true;
                 if (ActiveAgentChanged != null)
