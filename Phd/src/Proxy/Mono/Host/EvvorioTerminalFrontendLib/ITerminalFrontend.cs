@@ -2,7 +2,6 @@ using Proxy.Mono.Utility.EvvorioLog;
 
 namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
 {
-    // ITerminalFrontend.cs
     internal interface ITerminalFrontend
     {
         Task Start(TerminalConfiguration config);

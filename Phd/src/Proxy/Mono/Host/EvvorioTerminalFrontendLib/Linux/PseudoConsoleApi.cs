@@ -3,7 +3,6 @@ using System.Text;
 
 namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib.Linux
 { 
-    // PseudoConsoleApi.cs
     internal static class PseudoConsoleApi
     {
         public const int O_RDWR = 0x0002;
